@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using FistVR;
 using UnityEngine;
 using Xunit;
@@ -11,6 +12,7 @@ public abstract class SceneTest
 	protected SceneTest()
 	{
 		Engine.Reset();
+		SpawnProbe.Spawned.Clear();
 	}
 
 	// A component on a new object whose fields are set (as a prefab's are) before it wakes up.
@@ -60,5 +62,16 @@ public abstract class SceneTest
 	protected static void Near( Quaternion expected, Quaternion actual, float degrees = 0.1f )
 	{
 		Assert.True( Quaternion.Angle( expected, actual ) <= degrees, "expected " + expected.eulerAngles + " but was " + actual.eulerAngles );
+	}
+}
+
+// Put on a prefab: each copy that wakes up (and the prefab itself) is listed in order.
+public class SpawnProbe : MonoBehaviour
+{
+	public static readonly List<SpawnProbe> Spawned = new List<SpawnProbe>();
+
+	private void Awake()
+	{
+		Spawned.Add( this );
 	}
 }
