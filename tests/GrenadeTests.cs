@@ -324,3 +324,166 @@ public class BouncingBettyTests : SceneTest
 		Assert.False( betty.BottomPartToDisable.activeSelf );
 	}
 }
+
+public class LandmineTests : SceneTest
+{
+	private const int Ground = 9, Walkers = 8;
+	private readonly FVRViveHand m_hand;
+	private readonly GameObject m_ground;
+
+	public LandmineTests()
+	{
+		m_hand = Hand();
+		m_ground = Box<BoxCollider>( "Ground", new Vector3( 0f, -0.5f, 0f ), new Vector3( 20f, 1f, 20f ), Ground ).gameObject;
+		Build<SpawnProbe>( "Blast", null );
+	}
+
+	private Landmine BuildMine()
+	{
+		return Build<Landmine>( "TM62", m =>
+		{
+			m.gameObject.AddComponent<Rigidbody>();
+			m.transform.position = new Vector3( 0f, 0.05f, 0f );
+			m.FuseSocket = Node( "Socket", m.transform, new Vector3( 0f, 0.05f, 0f ) );
+			m.FuseVisual = Node( "FuseVisual", m.transform, Vector3.zero ).gameObject;
+			m.PlacementRayPoint = Node( "RayPoint", m.transform, Vector3.zero );
+			m.LM_Placement = 1 << Ground;
+			m.LM_Trigger = 1 << Walkers;
+			m.SpawnOnDetonate = new List<GameObject> { SpawnProbe.Spawned[0].gameObject };
+		} );
+	}
+
+	private LandmineFuse BuildFuse( string id )
+	{
+		return Build<LandmineFuse>( "Fuse", f =>
+		{
+			f.gameObject.AddComponent<Rigidbody>();
+			f.gameObject.AddComponent<SphereCollider>().radius = 0.02f;
+			f.transform.position = new Vector3( 3f, 1f, 0f );
+			f.FuseID = id;
+		} );
+	}
+
+	private LandmineFuse InsertFuse( Landmine mine, string id )
+	{
+		LandmineFuse fuse = BuildFuse( id );
+		fuse.BeginInteraction( m_hand );
+		Engine.Trigger( mine.gameObject, fuse.GetComponent<Collider>() );
+		return fuse;
+	}
+
+	private void Drop( Landmine mine )
+	{
+		mine.BeginInteraction( m_hand );
+		mine.EndInteraction( m_hand );
+	}
+
+	[Fact]
+	public void FusedMinePlantsArmsAndBlowsUpUnderAWalker()
+	{
+		Landmine mine = BuildMine();
+		LandmineFuse fuse = InsertFuse( mine, "TM62" );
+		Assert.True( fuse.IsInserted );
+		Assert.False( fuse.IsHeld );
+		Assert.Same( mine.FuseSocket, fuse.transform.parent );
+		Assert.Equal( LayerMask.NameToLayer( "NoCol" ), fuse.gameObject.layer );
+		Assert.True( mine.FuseVisual.activeSelf );
+
+		Drop( mine );
+		Near( new Vector3( 0f, -0.02f, 0f ), mine.transform.position );
+		Assert.True( mine.RootRigidbody.isKinematic );
+		Assert.False( mine.IsDistantGrabbable() );
+
+		Box<Rigidbody>( "Walker", new Vector3( 1f, 0.5f, 0f ), Vector3.one, Walkers );
+		Engine.Frames( 70 );
+		Assert.True( mine != null );
+		Engine.Frames( 15 );
+		Assert.True( mine == null );
+		Assert.Equal( "Blast(Clone)", SpawnProbe.Spawned[1].name );
+	}
+
+	[Fact]
+	public void AnotherFuseIdIsRefusedAndAnUnfusedMineDoesNotPlant()
+	{
+		Landmine mine = BuildMine();
+		LandmineFuse fuse = InsertFuse( mine, "UZRGM" );
+		Assert.False( fuse.IsInserted );
+		Assert.True( fuse.IsHeld );
+
+		Drop( mine );
+		Assert.False( mine.RootRigidbody.isKinematic );
+		Assert.True( mine.IsDistantGrabbable() );
+	}
+
+	[Fact]
+	public void MineDoesNotPlantOnASteepSlopeOrOutOfReachOfTheGround()
+	{
+		Landmine mine = BuildMine();
+		InsertFuse( mine, "TM62" );
+		mine.transform.position = new Vector3( 0f, 0.5f, 0f );
+		Drop( mine );
+		Assert.False( mine.RootRigidbody.isKinematic );
+
+		mine.transform.position = new Vector3( 0f, 0.05f, 0f );
+		m_ground.transform.rotation = Quaternion.Euler( 0f, 0f, 61f );
+		Drop( mine );
+		Assert.False( mine.RootRigidbody.isKinematic );
+		Engine.Collide( mine.gameObject, m_ground, Vector3.down, Vector3.zero, m_ground.transform.up );
+		Assert.False( mine.RootRigidbody.isKinematic );
+
+		m_ground.transform.rotation = Quaternion.Euler( 0f, 0f, 59f );
+		Engine.Collide( mine.gameObject, m_ground, Vector3.down, Vector3.zero, m_ground.transform.up );
+		Assert.True( mine.RootRigidbody.isKinematic );
+		Near( m_ground.transform.up, mine.transform.up );
+	}
+
+	[Fact]
+	public void PickingTheMineUpUnplantsAndDisarmsItAndGrabbingTheFusePullsItOut()
+	{
+		Landmine mine = BuildMine();
+		LandmineFuse fuse = InsertFuse( mine, "TM62" );
+		Drop( mine );
+		Engine.Frames( 80 );
+		mine.BeginInteraction( m_hand );
+		Assert.False( mine.RootRigidbody.isKinematic );
+		Assert.True( mine.IsDistantGrabbable() );
+		mine.EndInteractionIntoInventorySlot( m_hand, null );
+		Box<Rigidbody>( "Walker", new Vector3( 1f, 0.5f, 0f ), Vector3.one, Walkers );
+		Engine.Frames( 5 );
+		Assert.True( mine != null );
+
+		FVRViveHand other = Hand();
+		fuse.BeginInteraction( other );
+		Assert.False( fuse.IsInserted );
+		Assert.Null( fuse.transform.parent );
+		Assert.NotNull( fuse.RootRigidbody );
+		Assert.Equal( 0, fuse.gameObject.layer );
+		Assert.False( mine.FuseVisual.activeSelf );
+		Assert.True( fuse.IsHeld );
+	}
+
+	[Fact]
+	public void DamageCooksOffAnArmedMineButAFuseOnlyMineNeedsFiveTimesAsMuch()
+	{
+		Landmine armed = BuildMine();
+		InsertFuse( armed, "TM62" );
+		armed.transform.position = new Vector3( 0f, 1f, 0f );
+		Drop( armed );
+		Engine.Frames( 80 );
+		((IFVRDamageable)armed).Damage( new Damage { Dam_TotalKinetic = 0.5f, Dam_TotalEnergetic = 0.4f } );
+		Engine.Frame();
+		Assert.True( armed != null );
+		((IFVRDamageable)armed).Damage( new Damage { Dam_TotalKinetic = 0.5f, Dam_TotalEnergetic = 0.5f } );
+		Engine.Frame();
+		Assert.True( armed == null );
+
+		Landmine fused = BuildMine();
+		InsertFuse( fused, "TM62" );
+		((IFVRDamageable)fused).Damage( new Damage { Dam_TotalKinetic = 4.9f } );
+		Engine.Frame();
+		Assert.True( fused != null );
+		((IFVRDamageable)fused).Damage( new Damage { Dam_TotalKinetic = 5f } );
+		Engine.Frame();
+		Assert.True( fused == null );
+	}
+}
