@@ -435,3 +435,347 @@ public class AdvanceCloseBoltReleaseTests : SceneTest
 		Assert.True( m_release.IsHeld );
 	}
 }
+
+public class ClosedBoltClipRemovalTests : SceneTest
+{
+	private readonly FVRViveHand m_hand;
+	private readonly ClosedBoltWeapon m_gun;
+
+	public ClosedBoltClipRemovalTests()
+	{
+		m_hand = Hand();
+		m_gun = Build<ClosedBoltWeapon>( "SKS", g =>
+		{
+			g.Bolt = Node( "Bolt", g.transform, new Vector3( 0f, 0f, -0.03f ) ).gameObject.AddComponent<ClosedBolt>();
+			g.Bolt.Point_Bolt_Forward = Node( "BoltForward", g.transform, Vector3.zero );
+			g.Bolt.Point_Bolt_LockPoint = Node( "LockPoint", g.transform, new Vector3( 0f, 0f, -0.02f ) );
+		} );
+	}
+
+	private ClosedBoltClipRemoval Removal( bool block = false )
+	{
+		return Build<ClosedBoltClipRemoval>( "ClipRemoval", r =>
+		{
+			r.Weapon = m_gun;
+			r.EnableDebugLogging = false;
+			r.BlockWhenClipHasRounds = block;
+		} );
+	}
+
+	private FVRFireArmClip LoadClip( int rounds, int capacity )
+	{
+		m_gun.Clip = new GameObject( "Clip" ).AddComponent<FVRFireArmClip>();
+		m_gun.Clip.m_numRounds = rounds;
+		m_gun.Clip.m_capacity = capacity;
+		return m_gun.Clip;
+	}
+
+	private void PushBolt( float speed )
+	{
+		m_gun.Bolt.transform.localPosition = new Vector3( 0f, 0f, -0.03f );
+		m_hand.Input.VelLinearWorld = Vector3.forward * speed;
+		Engine.Frame();
+	}
+
+	[Fact]
+	public void PushingTheBoltHomeFastEnoughForAFullClipKnocksItOutAndSlowerHoldsTheBolt()
+	{
+		Removal();
+		LoadClip( 5, 5 );
+		m_gun.Bolt.BeginInteraction( m_hand );
+		PushBolt( 2.9f );
+		Assert.NotNull( m_gun.Clip );
+		Near( -0.02f, m_gun.Bolt.transform.localPosition.z );
+		Near( -0.02f, m_gun.Bolt.m_boltZ_current );
+		PushBolt( 3f );
+		Assert.Null( m_gun.Clip );
+	}
+
+	[Fact]
+	public void ThresholdFollowsTheClipFill()
+	{
+		Removal();
+		m_gun.Bolt.BeginInteraction( m_hand );
+		LoadClip( 1, 4 );
+		PushBolt( 1.45f );
+		Assert.NotNull( m_gun.Clip );
+		PushBolt( 1.55f );
+		Assert.Null( m_gun.Clip );
+
+		LoadClip( 3, 4 );
+		PushBolt( 2.45f );
+		Assert.NotNull( m_gun.Clip );
+		PushBolt( 2.55f );
+		Assert.Null( m_gun.Clip );
+
+		LoadClip( 0, 4 );
+		m_gun.Bolt.transform.localPosition = new Vector3( 0f, 0f, -0.05f );
+		Engine.Frame();
+		Assert.NotNull( m_gun.Clip );
+	}
+
+	[Fact]
+	public void BlockingHoldsTheBoltWhileRoundsRemain()
+	{
+		Removal( true );
+		LoadClip( 1, 5 );
+		m_gun.Bolt.BeginInteraction( m_hand );
+		PushBolt( 10f );
+		Assert.NotNull( m_gun.Clip );
+		Near( -0.02f, m_gun.Bolt.transform.localPosition.z );
+		m_gun.Clip.m_numRounds = 0;
+		PushBolt( 1f );
+		Assert.Null( m_gun.Clip );
+	}
+
+	[Fact]
+	public void WithoutAHandTheBoltsOwnForwardSpeedCounts()
+	{
+		Removal();
+		LoadClip( 0, 5 );
+		m_gun.Bolt.transform.localPosition = new Vector3( 0f, 0f, -0.06f );
+		Engine.Frame();
+		m_gun.Bolt.transform.localPosition = new Vector3( 0f, 0f, -0.041f );
+		Engine.Frame();
+		Assert.NotNull( m_gun.Clip );
+		m_gun.Bolt.transform.localPosition = new Vector3( 0f, 0f, -0.01f );
+		Engine.Frame();
+		Assert.Null( m_gun.Clip );
+
+		LoadClip( 0, 5 );
+		Engine.Frame();
+		m_gun.Bolt.m_curBoltSpeed = 1.2f;
+		Engine.Frame();
+		Assert.Null( m_gun.Clip );
+	}
+}
+
+public class AdvanceBipodControlsTests : SceneTest
+{
+	private readonly FVRFireArm m_gun;
+	private readonly FVRViveHand m_hand;
+
+	public AdvanceBipodControlsTests()
+	{
+		m_hand = Hand();
+		m_gun = Build<FVRFireArm>( "MG", g =>
+		{
+			g.RecoilingPoseHolder = Node( "PoseHolder", g.transform, Vector3.zero );
+			g.StockPos = Node( "Stock", g.transform, new Vector3( 0f, 0f, -0.5f ) );
+		} );
+	}
+
+	private FVRFireArmBipod Bipod( FVRFireArmBipod.BipodStyle style )
+	{
+		return Build<FVRFireArmBipod>( "Bipod", b =>
+		{
+			b.FireArm = m_gun;
+			b.Style = style;
+			b.UnFoldedXRot = 90f;
+			b.BaseClip = Node( "BaseClip", b.transform, Vector3.zero );
+			b.BipodLegs = new[] { Node( "LegL", b.transform, Vector3.zero ), Node( "LegR", b.transform, Vector3.zero ) };
+			b.BipodFeet = new[] { Node( "FootL", b.BipodLegs[0], Vector3.down ), Node( "FootR", b.BipodLegs[1], Vector3.down ) };
+			b.ExpandedLegYAngle = new[] { -20f, 20f };
+			b.FoldedRPK = new List<Vector3> { new Vector3( 0f, 0f, 10f ), new Vector3( 0f, 0f, -10f ) };
+			b.UnFoldedRPK = new List<Vector3> { new Vector3( 80f, 0f, 10f ), new Vector3( 80f, 0f, -10f ) };
+			b.FoldedPosStroner = new List<Vector3> { Vector3.zero, Vector3.zero };
+			b.UnFoldedPosStroner = new List<Vector3> { new Vector3( -0.02f, 0f, 0f ), new Vector3( 0.02f, 0f, 0f ) };
+			b.SupportBits = new[] { Node( "Support", b.transform, Vector3.zero ) };
+			b.SupportBitsClosedRot = new[] { Vector3.zero };
+			b.SupportBitsOpenRot = new[] { new Vector3( 0f, 30f, 0f ) };
+			b.UsesExtendyBits = true;
+			b.Bit1 = Node( "Bit1", b.transform, Vector3.zero );
+			b.LocalPosExpanded1 = new Vector3( 0f, -0.1f, 0f );
+			b.UsesExtraRotateBits = true;
+			b.ExtraRotateBits = new List<Transform> { Node( "Latch", b.transform, Vector3.zero ) };
+			b.ExtraRotateBits_Closed = new List<Vector3> { Vector3.zero };
+			b.ExtraRotateBits_Open = new List<Vector3> { new Vector3( 0f, 0f, 45f ) };
+			b.MLDistances = new List<float> { 0.1f, 0.2f, 0.3f };
+			b.LM_BipodTouch = 1 << 9;
+		}, m_gun.transform );
+	}
+
+	private AdvanceBipodControls Controls( FVRFireArmBipod bipod )
+	{
+		return Build<AdvanceBipodControls>( "BipodControls", c =>
+		{
+			c.Bipod = bipod;
+			c.FoldedForegrip = Node( "FoldedGrip", bipod.transform, Vector3.zero ).gameObject.AddComponent<FVRAlternateGrip>();
+			c.ExtraRotatingParts.Add( new AdvanceBipodControls.RotatingPart { TargetTransform = Node( "Collar", bipod.transform, Vector3.zero ), OpenEuler = new Vector3( 0f, 90f, 0f ) } );
+			c.ExtraSlidingParts.Add( new AdvanceBipodControls.SlidingPart { TargetTransform = Node( "Sleeve", bipod.transform, Vector3.zero ), OpenLocalPos = new Vector3( 0f, 0f, 0.05f ) } );
+		}, m_gun.transform );
+	}
+
+	[Fact]
+	public void DeployingAnimatesLegsFeetAndEveryExtraPartAndFoldingHidesTheFeetAgain()
+	{
+		FVRFireArmBipod bipod = Bipod( FVRFireArmBipod.BipodStyle.Vanilla );
+		AdvanceBipodControls controls = Controls( bipod );
+		Assert.False( bipod.BipodFeet[0].gameObject.activeSelf );
+		Assert.True( controls.FoldedForegrip.gameObject.activeSelf );
+		controls.FoldedForegrip.BeginInteraction( m_hand );
+
+		bipod.Toggle();
+		Engine.Frame();
+		Assert.False( controls.FoldedForegrip.gameObject.activeSelf );
+		Assert.False( controls.FoldedForegrip.IsHeld );
+		Near( Quaternion.Euler( 90f * 0.12f, 0f, 0f ), bipod.BipodLegs[0].localRotation );
+		Assert.True( bipod.BipodFeet[1].gameObject.activeSelf );
+
+		Engine.Frames( 9 );
+		Near( Quaternion.Euler( 90f, 0f, 0f ), bipod.BipodLegs[1].localRotation );
+		Near( Quaternion.Euler( 0f, 30f, 0f ), bipod.SupportBits[0].localRotation );
+		Near( new Vector3( 0f, -0.1f, 0f ), bipod.Bit1.localPosition );
+		Near( Quaternion.Euler( 0f, 0f, 45f ), bipod.ExtraRotateBits[0].localRotation );
+		Near( Quaternion.Euler( 0f, 90f, 0f ), controls.ExtraRotatingParts[0].TargetTransform.localRotation );
+		Near( new Vector3( 0f, 0f, 0.05f ), controls.ExtraSlidingParts[0].TargetTransform.localPosition );
+
+		bipod.Toggle();
+		Engine.Frames( 10 );
+		Near( Quaternion.identity, bipod.BipodLegs[0].localRotation );
+		Assert.False( bipod.BipodFeet[0].gameObject.activeSelf );
+		Assert.True( controls.FoldedForegrip.gameObject.activeSelf );
+	}
+
+	[Fact]
+	public void EachStyleDeploysItsOwnJointsAndTheTestToggleWorksInEditAndPlayMode()
+	{
+		Application.isPlaying = false;
+		FVRFireArmBipod slide = Bipod( FVRFireArmBipod.BipodStyle.SimpleSlide );
+		Controls( slide ).TestToggleDeploy();
+		Assert.True( slide.m_isBipodExpanded );
+		Near( Quaternion.Euler( 90f, 0f, 0f ), slide.BaseClip.localRotation );
+		Near( Quaternion.Euler( 0f, 20f, 0f ), slide.BipodLegs[1].localRotation );
+
+		FVRFireArmBipod rpk = Bipod( FVRFireArmBipod.BipodStyle.RPK );
+		AdvanceBipodControls rpkControls = Controls( rpk );
+		Assert.True( rpk.BipodFeet[0].gameObject.activeSelf );
+		Near( Quaternion.Euler( 0f, 0f, 10f ), rpk.BipodLegs[0].localRotation );
+		rpkControls.TestToggleDeploy();
+		Near( Quaternion.Euler( 80f, 0f, 10f ), rpk.BipodLegs[0].localRotation );
+		Assert.Equal( Vector3.zero, rpk.BipodLegs[0].localPosition );
+
+		FVRFireArmBipod quad = Bipod( FVRFireArmBipod.BipodStyle.Quad );
+		Controls( quad ).TestToggleDeploy();
+		Near( Quaternion.Euler( 80f, 0f, -10f ), quad.BipodLegs[1].localRotation );
+		Near( new Vector3( 0.02f, 0f, 0f ), quad.BipodLegs[1].localPosition );
+
+		Application.isPlaying = true;
+		GM.CurrentPlayerBody = new FVRPlayerBody();
+		rpkControls.TestToggleDeploy();
+		Assert.False( rpk.m_isBipodExpanded );
+		Near( Quaternion.Euler( 80f, 0f, 10f ), rpk.BipodLegs[0].localRotation );
+		Engine.Frames( 10 );
+		Near( Quaternion.Euler( 0f, 0f, 10f ), rpk.BipodLegs[0].localRotation );
+	}
+
+	[Fact]
+	public void TouchpadNearTheBipodCyclesLegLengthAndFoldingRetractsIt()
+	{
+		FVRFireArmBipod bipod = Bipod( FVRFireArmBipod.BipodStyle.Vanilla );
+		bipod.UsesMultiLength = true;
+		AdvanceBipodControls controls = Controls( bipod );
+		controls.DefaultRetractIndex = 1;
+		bipod.Toggle();
+		FVRViveHand other = Hand();
+		m_hand.OtherHand = other;
+		m_gun.BeginInteraction( m_hand );
+		other.Input.Pos = bipod.transform.position + Vector3.left * 0.2f;
+
+		other.Input.TouchpadDown = true;
+		other.Input.TouchpadAxes = Vector2.right;
+		Engine.Frame();
+		Assert.Equal( 1, bipod.m_mlIndex );
+		other.Input.TouchpadAxes = Vector2.left;
+		Engine.Frame();
+		Engine.Frame();
+		Assert.Equal( 2, bipod.m_mlIndex );
+		other.Input.TouchpadDown = false;
+
+		other.Input.Pos = Vector3.right;
+		m_hand.IsInStreamlinedMode = true;
+		m_hand.Input.BYButtonDown = true;
+		Engine.Frame();
+		Assert.Equal( 0, bipod.m_mlIndex );
+		m_hand.Input.BYButtonDown = false;
+
+		bipod.Toggle();
+		Engine.Frame();
+		Assert.Equal( 1, bipod.m_mlIndex );
+		controls.CyclePrevLength();
+		Assert.Equal( 0, bipod.m_mlIndex );
+	}
+
+	[Fact]
+	public void LiftingTheHeldGunBreaksTheBipodOffTheGround()
+	{
+		FVRFireArmBipod bipod = Bipod( FVRFireArmBipod.BipodStyle.Vanilla );
+		Controls( bipod );
+		bipod.Toggle();
+		bipod.m_isBipodActive = true;
+		m_gun.BeginInteraction( m_hand );
+		m_hand.Input.VelLinearWorld = Vector3.up * 0.3f;
+		Engine.Frame();
+		Assert.True( bipod.m_isBipodActive );
+		m_hand.Input.VelLinearWorld = Vector3.up * 0.4f;
+		Engine.Frame();
+		Assert.False( bipod.m_isBipodActive );
+	}
+
+	[Fact]
+	public void PreloadAndARestingRearMonopodDampTheRecoil()
+	{
+		FVRFireArmBipod bipod = Bipod( FVRFireArmBipod.BipodStyle.Vanilla );
+		AdvanceBipodControls controls = Controls( bipod );
+		bipod.Toggle();
+		bipod.m_isBipodActive = true;
+		m_gun.BeginInteraction( m_hand );
+		m_gun.RecoilingPoseHolder.localEulerAngles = new Vector3( -10f, 8f, 0f );
+		Engine.Frame();
+		Near( Quaternion.Euler( -10f, 8f, 0f ), m_gun.RecoilingPoseHolder.localRotation );
+
+		m_hand.Input.FilteredPos = Vector3.back * 0.03f;
+		m_gun.RecoilingPoseHolder.localEulerAngles = new Vector3( -10f, 8f, 0f );
+		Engine.Frame();
+		Near( Quaternion.Euler( -5f, 8f, 0f ), m_gun.RecoilingPoseHolder.localRotation );
+
+		controls.EnableRearMonopod = true;
+		Box<BoxCollider>( "Bench", new Vector3( 0f, -0.6f, -0.5f ), Vector3.one, 9 );
+		m_gun.RecoilingPoseHolder.localEulerAngles = new Vector3( -10f, 8f, 0f );
+		Engine.Frame();
+		Near( Quaternion.Euler( -1.25f, 2f, 0f ), m_gun.RecoilingPoseHolder.localRotation );
+	}
+
+	[Fact]
+	public void TraversingPastTheYawClampReanchorsTheBase()
+	{
+		FVRFireArmBipod bipod = Bipod( FVRFireArmBipod.BipodStyle.Vanilla );
+		AdvanceBipodControls controls = Controls( bipod );
+		bipod.Toggle();
+		bipod.m_isBipodActive = true;
+		m_gun.BeginInteraction( m_hand );
+		Engine.Frame();
+		m_gun.transform.rotation = Quaternion.Euler( 0f, 20f, 0f );
+		Engine.Frame();
+		Near( Vector3.forward, BaseForward( controls ) );
+		m_gun.transform.rotation = Quaternion.Euler( 0f, 40f, 0f );
+		Engine.Frame();
+		Near( Quaternion.Euler( 0f, 15f, 0f ) * Vector3.forward, BaseForward( controls ) );
+	}
+
+	private static Vector3 BaseForward( AdvanceBipodControls controls )
+	{
+		return (Vector3)typeof( AdvanceBipodControls ).GetField( "m_gimbalBaseForward", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic ).GetValue( controls );
+	}
+
+	[Fact]
+	public void AutoConfigureFindsTheBipodItsGunAndTheFoldedForegrip()
+	{
+		AdvanceBipodControls controls = Build<AdvanceBipodControls>( "Bipod", null, m_gun.transform );
+		FVRAlternateGrip grip = Node( "Grip", controls.transform, Vector3.zero ).gameObject.AddComponent<FVRAlternateGrip>();
+		FVRFireArmBipod bipod = controls.gameObject.AddComponent<FVRFireArmBipod>();
+		controls.AutoConfigure();
+		Assert.Same( bipod, controls.Bipod );
+		Assert.Same( grip, controls.FoldedForegrip );
+	}
+}
