@@ -124,7 +124,7 @@ if (downPressed)
 					hasEventFiredSincePress = false;
 					buttonHeldTime = 0f;
 				}
-				if (upReleased)
+				if (upReleased && isButtonHeld)
 				{
 					// On quick press, cycle strike type
 					if (!hasEventFiredSincePress && buttonHeldTime < holdToOpenStrikeUI)
