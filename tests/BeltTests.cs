@@ -303,3 +303,262 @@ public class AdvanceFeedTrayControlTests : BeltFedGunTest
 		Assert.False( m_cover.HasRetainedSpentLink() );
 	}
 }
+
+public class BeltDDHelperTests : SceneTest
+{
+	private static BeltDDHelper Helper( Vector3 position )
+	{
+		return Build<OpenBoltReceiver>( "M249", g =>
+		{
+			g.transform.position = position;
+			g.BeltDD = g.gameObject.AddComponent<FVRFirearmBeltDisplayData>();
+			g.BeltDD.BeltCapacity = 8;
+			g.BeltDD.DistanceBetweenRounds = 0.05f;
+			BeltDDHelper h = g.gameObject.AddComponent<BeltDDHelper>();
+			h.PreviewMesh = new Mesh();
+			h.Point_BoxStart = Node( "BoxStart", g.transform, Vector3.zero );
+			h.Point_BoxControl = Node( "BoxControl", g.transform, new Vector3( 0f, 0.1f, 0f ) );
+			h.Point_GunControl = Node( "GunControl", g.transform, new Vector3( 0f, 0.2f, 0f ) );
+			h.Point_GunEnd = Node( "GunEnd", g.transform, new Vector3( 0f, 0.3f, 0f ) );
+		} ).GetComponent<BeltDDHelper>();
+	}
+
+	[Fact]
+	public void BakingSamplesTheCurveAtRoundSpacingAndLinesUpTheProxies()
+	{
+		BeltDDHelper helper = Helper( new Vector3( 1f, 0f, 0f ) );
+		helper.GenerateAndBakeBeltChains();
+		FVRFirearmBeltDisplayData dd = helper.BeltDD;
+		Assert.Equal( 8, dd.TempBeltChainIn.Count );
+		Assert.Equal( 8, dd.TempBeltChainOut.Count );
+		Assert.Same( helper.transform.Find( "TempChain_In" ), dd.TempBeltChainIn[3].parent );
+		Assert.Equal( "Node_In_03", dd.TempBeltChainIn[3].name );
+		Near( new Vector3( 1f, 0.15f, 0f ), dd.TempBeltChainIn[3].position );
+		Near( new Vector3( 0f, 0.35f, 0f ), dd.Chain_In.localPosList[7] );
+		Near( Quaternion.Euler( 0f, 0f, 90f ), dd.Chain_Out.localRotList[2] );
+
+		Assert.Equal( 8, dd.ProxyRounds.Count );
+		Assert.Same( helper.ProxyContainer, dd.ProxyRounds[5].parent );
+		Near( new Vector3( 1f, 0.25f, 0f ), dd.ProxyRounds[5].position );
+		Near( Quaternion.Euler( 0f, 0f, 90f ), dd.ProxyRounds[5].rotation );
+		Assert.Same( helper.PreviewMesh, dd.ProxyRounds[5].GetComponent<MeshFilter>().sharedMesh );
+		Assert.NotNull( dd.ProxyRounds[5].GetComponent<MeshRenderer>() );
+	}
+
+	[Fact]
+	public void EachBakeRunsAloneAndClearingRemovesTheGeneratedNodes()
+	{
+		BeltDDHelper helper = Helper( Vector3.zero );
+		helper.Point_BoxControl_Out = Node( "BoxControlOut", helper.transform, new Vector3( 0.3f, 0f, 0f ) );
+		helper.BakeChainOut();
+		Assert.Empty( helper.BeltDD.TempBeltChainIn );
+		Assert.True( helper.BeltDD.TempBeltChainOut[3].position.x > 0.01f );
+		helper.BakeChainIn();
+		Near( new Vector3( 0f, 0.15f, 0f ), helper.BeltDD.TempBeltChainIn[3].position );
+		Assert.Null( helper.BeltDD.Chain_In );
+
+		helper.ClearGeneratedData();
+		Assert.Empty( helper.BeltDD.TempBeltChainIn );
+		Assert.Empty( helper.BeltDD.TempBeltChainOut );
+		Assert.Null( helper.transform.Find( "TempChain_In" ) );
+		Assert.Null( helper.transform.Find( "TempChain_Out" ) );
+
+		helper.InvertBeltNormal = true;
+		helper.BakeChainIn();
+		helper.BeltDD.SaveChainsToDisplayData();
+		Near( Quaternion.Euler( 0f, 0f, -90f ), helper.BeltDD.Chain_In.localRotList[0] );
+	}
+
+	[Fact]
+	public void ProxiesSwayWithTheGunPinnedAtBothEndsAndKickWhenItFires()
+	{
+		BeltDDHelper still = Helper( Vector3.zero ), fired = Helper( new Vector3( 0f, 0f, 5f ) );
+		still.GenerateAndBakeBeltChains();
+		fired.GenerateAndBakeBeltChains();
+		fired.GetComponent<OpenBoltReceiver>().m_timeSinceFiredShot = 1f;
+		Engine.Frames( 3 );
+		Transform middle = still.BeltDD.ProxyRounds[4];
+		Assert.True( middle.localPosition.y < 0.2f - 1e-5f );
+		Near( new Vector3( 0f, 0.05f, 0f ), still.BeltDD.ProxyRounds[1].localPosition, 1e-6f );
+		Near( new Vector3( 0f, 0.3f, 0f ), still.BeltDD.ProxyRounds[6].localPosition, 1e-6f );
+
+		Vector3 before = middle.localPosition;
+		still.transform.position = new Vector3( 0f, 0f, 0.05f );
+		Engine.Frame();
+		Assert.True( middle.localPosition.z < before.z - 1e-4f );
+
+		still.transform.position = Vector3.zero;
+		fired.GetComponent<OpenBoltReceiver>().m_timeSinceFiredShot = 0f;
+		Engine.Frame();
+		Assert.True( fired.BeltDD.ProxyRounds[4].localPosition.y < still.BeltDD.ProxyRounds[4].localPosition.y - 1e-2f );
+		Near( still.BeltDD.ProxyRounds[1].localPosition, fired.BeltDD.ProxyRounds[1].localPosition, 1e-6f );
+	}
+}
+
+public class BeltMagazinePhysicsTests : SceneTest
+{
+	private readonly FVRViveHand m_hand;
+
+	public BeltMagazinePhysicsTests()
+	{
+		m_hand = Hand();
+		Box<BoxCollider>( "Floor", new Vector3( 0f, -0.5f, 0f ), new Vector3( 10f, 1f, 10f ), 0 );
+	}
+
+	private BeltMagazinePhysics BeltBox( int rounds, Vector3 position, FireArmMagazineType type = FireArmMagazineType.mBeltBoxA )
+	{
+		BeltMagazinePhysics box = Build<FVRFireArmMagazine>( "AmmoBox", m =>
+		{
+			m.transform.position = position;
+			m.MagazineType = type;
+			BeltMagazinePhysics p = m.gameObject.AddComponent<BeltMagazinePhysics>();
+			p.GeneratorRoundCount = rounds;
+			p.VisualBeltContainer = Node( "Belt", m.transform, Vector3.zero );
+			p.BeltExitPoint = Node( "Exit", m.transform, Vector3.zero );
+			p.BulletTemplate = Node( "Bullet", p.VisualBeltContainer, Vector3.zero ).gameObject;
+			Node( "Link", p.BulletTemplate.transform, new Vector3( 0f, 0.01f, 0f ) );
+		} ).GetComponent<BeltMagazinePhysics>();
+		box.GenerateBeltRounds();
+		return box;
+	}
+
+	private FVRFireArm BeltFedGun()
+	{
+		return Build<FVRFireArm>( "M249", g =>
+		{
+			g.UsesBelts = g.UsesTopCover = g.IsTopCoverUp = true;
+			g.MagazineType = FireArmMagazineType.mBeltBoxA;
+			g.BeltDD = g.gameObject.AddComponent<FVRFirearmBeltDisplayData>();
+			g.BeltDD.BeltCapacity = 4;
+			for (int i = 0; i < 4; i++) g.BeltDD.ProxyRounds.Add( Node( "Proxy" + i, g.transform, new Vector3( 0f, 0f, 0.05f * i ) ) );
+			foreach (Transform proxy in g.BeltDD.ProxyRounds) proxy.gameObject.AddComponent<MeshRenderer>();
+			Node( "Receiver", g.transform, Vector3.zero ).gameObject.AddComponent<BoxCollider>().size = Vector3.one * 0.1f;
+		} );
+	}
+
+	private static Vector3 Bullet( BeltMagazinePhysics box, int i )
+	{
+		return box.GetComponent<FVRFireArmMagazine>().DisplayBullets[i].transform.position;
+	}
+
+	[Fact]
+	public void GeneratingClonesTheTemplateIntoALineAndClearingUndoesIt()
+	{
+		BeltMagazinePhysics box = BeltBox( 5, new Vector3( 0f, 1f, 0f ) );
+		FVRFireArmMagazine mag = box.GetComponent<FVRFireArmMagazine>();
+		Assert.Equal( 5, mag.DisplayBullets.Length );
+		Assert.Equal( 5, mag.m_numRounds );
+		Assert.Equal( 5, mag.m_capacity );
+		Assert.Equal( "Bullet_00", mag.DisplayBullets[0].name );
+		Assert.Equal( "Bullet_04", mag.DisplayBullets[4].name );
+		Near( new Vector3( 0f, 0.92f, 0f ), Bullet( box, 4 ) );
+		Assert.NotNull( mag.DisplayBullets[4].transform.Find( "Link" ) );
+
+		box.ClearBeltRounds();
+		Engine.Frame();
+		Assert.Equal( 1, box.VisualBeltContainer.childCount );
+		Assert.Same( box.BulletTemplate, mag.DisplayBullets[0] );
+		Assert.Single( mag.DisplayBullets );
+		Assert.Equal( 1, mag.m_numRounds );
+	}
+
+	[Fact]
+	public void BeltHangsUnderGravityRestsOnTheFloorAndAPalmPushesItAside()
+	{
+		BeltMagazinePhysics box = BeltBox( 20, new Vector3( 0f, 0.3f, 0f ) );
+		box.UnloadedExitDirection = Vector3.right;
+		box.ResetChain();
+		Engine.Frame();
+		Near( new Vector3( 0.2f, 0.3f, 0f ), Bullet( box, 10 ), 0.01f );
+
+		Engine.Frames( 300 );
+		Near( new Vector3( 0f, 0.3f, 0f ), Bullet( box, 0 ) );
+		Assert.InRange( Bullet( box, 8 ).x, 0f, 0.1f );
+		Assert.InRange( Bullet( box, 8 ).y, 0.1f, 0.22f );
+		Near( 0.015f, Bullet( box, 19 ).y, 0.002f );
+
+		FVRViveHand palm = Hand();
+		palm.PalmTransform = palm.transform;
+		palm.Input.PalmPos = Bullet( box, 5 ) + new Vector3( 0.03f, 0f, 0f );
+		GM.CurrentMovementManager = new FVRMovementManager { Hands = new[] { palm } };
+		Engine.Frame();
+		Assert.True( Bullet( box, 5 ).x < palm.Input.PalmPos.x - 0.05f );
+	}
+
+	[Fact]
+	public void HeldBoxNearAnOpenGunLoadsAndPullsTheBeltThenTearsOutWhenPulledAway()
+	{
+		FVRFireArm gun = BeltFedGun();
+		BeltMagazinePhysics box = BeltBox( 6, new Vector3( 0f, 0f, -0.05f ) );
+		FVRFireArmMagazine mag = box.GetComponent<FVRFireArmMagazine>();
+		mag.BeginInteraction( m_hand );
+		Engine.Frames( 5 );
+		Assert.Same( mag, gun.Magazine );
+		Assert.False( mag.IsHeld );
+		Assert.True( gun.HasBelt && gun.ConnectedToBox );
+		Assert.Equal( 4, gun.BeltDD.m_roundsOnBelt );
+		Assert.Equal( 2, mag.m_numRounds );
+		Assert.False( gun.BeltDD.ProxyRounds[0].GetComponent<Renderer>().enabled );
+		Near( gun.BeltDD.ProxyRounds[3].position, Bullet( box, 3 ) );
+
+		gun.IsTopCoverUp = false;
+		Engine.Frame();
+		mag.BeginInteraction( m_hand );
+		Engine.Frame();
+		Assert.False( mag.IsHeld );
+		Assert.Same( mag, gun.Magazine );
+
+		gun.IsTopCoverUp = true;
+		Engine.Frame();
+		mag.BeginInteraction( m_hand );
+		Engine.Frame();
+		Assert.Null( gun.Magazine );
+		Assert.True( mag.IsHeld );
+		Assert.Equal( 6, mag.m_numRounds );
+		Assert.Equal( 0, gun.BeltDD.m_roundsOnBelt );
+		Assert.True( gun.BeltDD.ProxyRounds[0].GetComponent<Renderer>().enabled );
+		Engine.Frames( 20 );
+		Assert.Null( gun.Magazine );
+		Engine.Frames( 40 );
+		Assert.Same( mag, gun.Magazine );
+	}
+
+	[Fact]
+	public void WrongTypeOrAShutCoverRefusesTheBoxUnlessTheTypeIsListedCompatible()
+	{
+		FVRFireArm gun = BeltFedGun();
+		BeltMagazinePhysics box = BeltBox( 6, new Vector3( 0f, 0f, -0.05f ), FireArmMagazineType.mBeltBoxB );
+		box.GetComponent<FVRFireArmMagazine>().BeginInteraction( m_hand );
+		Engine.Frames( 10 );
+		Assert.Null( gun.Magazine );
+
+		box.GetComponent<FVRFireArmMagazine>().MagazineType = FireArmMagazineType.mBeltBoxA;
+		gun.IsTopCoverUp = false;
+		Engine.Frames( 10 );
+		Assert.Null( gun.Magazine );
+
+		gun.IsTopCoverUp = true;
+		box.GetComponent<FVRFireArmMagazine>().MagazineType = FireArmMagazineType.mBeltBoxB;
+		box.CompatibleMagazineTypes = new[] { FireArmMagazineType.mBeltBoxA };
+		Engine.Frames( 10 );
+		Assert.NotNull( gun.Magazine );
+	}
+
+	[Fact]
+	public void BoxIsEjectedAndDestroyedWhenTheLastRoundIsGone()
+	{
+		FVRFireArm gun = BeltFedGun();
+		BeltMagazinePhysics box = BeltBox( 4, new Vector3( 0f, 0f, -0.05f ) );
+		box.GetComponent<FVRFireArmMagazine>().BeginInteraction( m_hand );
+		Engine.Frames( 5 );
+		for (int i = 0; i < 3; i++) gun.BeltDD.RemoveRound( false );
+		Engine.Frame();
+		Assert.True( box != null );
+		gun.BeltDD.RemoveRound( false );
+		Engine.Frame();
+		Assert.True( box == null );
+		Assert.Null( gun.Magazine );
+		Assert.False( gun.HasBelt );
+		Assert.True( gun.BeltDD.ProxyRounds[0].GetComponent<Renderer>().enabled );
+	}
+}

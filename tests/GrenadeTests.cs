@@ -235,7 +235,12 @@ public class BouncingBettyTests : SceneTest
 	{
 		m_hand = Hand();
 		m_ground = Box<BoxCollider>( "Ground", new Vector3( 0f, -0.5f, 0f ), new Vector3( 20f, 1f, 20f ), 0 ).gameObject;
-		m_explosion = Build<SpawnProbe>( "Explosion", e => e.gameObject.AddComponent<Explosion>() ).gameObject;
+		m_explosion = Build<SpawnProbe>( "Explosion", e =>
+		{
+			e.gameObject.AddComponent<Explosion>();
+			e.gameObject.AddComponent<ExplosionSound>();
+			e.gameObject.AddComponent<GrenadeExplosion>();
+		} ).gameObject;
 	}
 
 	private BouncingBetty BuildBetty()
@@ -292,6 +297,8 @@ public class BouncingBettyTests : SceneTest
 		Assert.True( betty == null );
 		Assert.Equal( 2, SpawnProbe.Spawned.Count );
 		Assert.Equal( 3, SpawnProbe.Spawned[1].GetComponent<Explosion>().IFF );
+		Assert.Equal( 3, SpawnProbe.Spawned[1].GetComponent<ExplosionSound>().IFF );
+		Assert.Equal( 3, SpawnProbe.Spawned[1].GetComponent<GrenadeExplosion>().IFF );
 	}
 
 	[Fact]
