@@ -62,7 +62,6 @@ namespace FistVR
 		public FVRQuickBeltSlot QuickbeltSlot;
 
 		private bool m_storedIsKinematic;
-		private float m_storedMass = 1f;
 
 		public override void Awake()
 		{
@@ -74,7 +73,6 @@ namespace FistVR
 		{
 			if (RootRigidbody == null) return;
 			m_storedIsKinematic = RootRigidbody.isKinematic;
-			m_storedMass = RootRigidbody.mass;
 			DestroyImmediate( RootRigidbody );
 			RootRigidbody = null;
 		}
@@ -84,7 +82,6 @@ namespace FistVR
 			if (RootRigidbody != null) return;
 			RootRigidbody = gameObject.AddComponent<Rigidbody>();
 			RootRigidbody.isKinematic = m_storedIsKinematic;
-			RootRigidbody.mass = m_storedMass;
 		}
 
 		public void SetParentage( Transform t ) { transform.SetParent( t ); }

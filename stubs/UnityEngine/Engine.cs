@@ -82,7 +82,7 @@ namespace UnityEngine
 		public static void Collide( GameObject target, GameObject other, Vector3 relativeVelocity, Vector3 point, Vector3 normal )
 		{
 			Collider otherCollider = other.GetComponentInChildren<Collider>( true );
-			ContactPoint contact = new ContactPoint { point = point, normal = normal, thisCollider = target.GetComponent<Collider>(), otherCollider = otherCollider };
+			ContactPoint contact = new ContactPoint { point = point, normal = normal, otherCollider = otherCollider };
 			Collision collision = new Collision { gameObject = other, collider = otherCollider, relativeVelocity = relativeVelocity, contacts = new[] { contact } };
 			foreach (Component c in target.m_components.ToArray()) if (IsLive( c )) Send( c, "OnCollisionEnter", collision );
 		}
@@ -235,26 +235,16 @@ namespace UnityEngine
 		}
 
 		// Instantiate: copies the whole hierarchy with its components; references inside it point to the copies.
-		internal static T Clone<T>( T original, Transform parent ) where T : Object
+		internal static GameObject Clone( GameObject source, Transform parent )
 		{
-			Component asComponent = original as Component;
-			GameObject source = asComponent != null ? asComponent.gameObject : (GameObject)(Object)original;
 			Dictionary<Object, Object> map = new Dictionary<Object, Object>();
 			List<Component> created = new List<Component>();
 			GameObject copy = CloneTree( source, map, created );
 			copy.m_name = source.m_name + "(Clone)";
-			if (parent != null)
-			{
-				copy.transform.SetParent( parent, false );
-			}
-			else
-			{
-				copy.transform.localPosition = source.transform.position;
-				copy.transform.localRotation = source.transform.rotation;
-			}
+			if (parent != null) copy.transform.SetParent( parent, false );
 			foreach (Component c in created) Remap( c, map );
 			foreach (Component c in created) if (c.gameObject.activeInHierarchy) Wake( c );
-			return (T)map[original];
+			return copy;
 		}
 
 		private static GameObject CloneTree( GameObject source, Dictionary<Object, Object> map, List<Component> created )

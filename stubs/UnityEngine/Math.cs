@@ -158,7 +158,6 @@ namespace UnityEngine
 				}
 				return new Vector3( Mathf.Repeat( ex * Mathf.Rad2Deg, 360f ), Mathf.Repeat( ey * Mathf.Rad2Deg, 360f ), Mathf.Repeat( ez * Mathf.Rad2Deg, 360f ) );
 			}
-			set { this = Euler( value ); }
 		}
 
 		public void ToAngleAxis( out float angle, out Vector3 axis )
@@ -288,7 +287,6 @@ namespace UnityEngine
 		public static Color yellow { get { return new Color( 1f, 0.92156863f, 0.015686275f, 1f ); } }
 		public static Color cyan { get { return new Color( 0f, 1f, 1f, 1f ); } }
 		public static Color magenta { get { return new Color( 1f, 0f, 1f, 1f ); } }
-		public static Color white { get { return new Color( 1f, 1f, 1f, 1f ); } }
 
 		public static bool operator ==( Color x, Color y ) { return x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a; }
 		public static bool operator !=( Color x, Color y ) { return !(x == y); }
@@ -298,9 +296,8 @@ namespace UnityEngine
 
 	public static class Random
 	{
-		private static System.Random s_random = new System.Random( 1 );
+		private static readonly System.Random s_random = new System.Random( 1 );
 
-		public static void InitState( int seed ) { s_random = new System.Random( seed ); }
 		public static float value { get { return (float)s_random.NextDouble(); } }
 		public static float Range( float min, float max ) { return min + (max - min) * value; }
 		public static int Range( int min, int max ) { return max > min ? s_random.Next( min, max ) : min; }
@@ -340,7 +337,6 @@ namespace UnityEngine
 
 		public Bounds( Vector3 min, Vector3 max ) { this.min = min; this.max = max; }
 
-		public Vector3 center { get { return (min + max) * 0.5f; } }
 		public Vector3 ClosestPoint( Vector3 p )
 		{
 			return new Vector3( Mathf.Clamp( p.x, min.x, max.x ), Mathf.Clamp( p.y, min.y, max.y ), Mathf.Clamp( p.z, min.z, max.z ) );

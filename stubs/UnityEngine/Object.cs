@@ -29,19 +29,16 @@ namespace UnityEngine
 			return ReferenceEquals( a, b );
 		}
 		public static bool operator !=( Object a, Object b ) { return !(a == b); }
-		public static implicit operator bool( Object o ) { return o != null; }
 		public override bool Equals( object o ) { return o is Object ? this == (Object)o : o == null && this == null; }
 		public override int GetHashCode() { return base.GetHashCode(); }
 		public override string ToString() { return name; }
 
-		public static T Instantiate<T>( T original ) where T : Object { return Engine.Clone( original, null ); }
-		public static T Instantiate<T>( T original, Transform parent ) where T : Object { return Engine.Clone( original, parent ); }
-		public static T Instantiate<T>( T original, Vector3 position, Quaternion rotation ) where T : Object
+		public static GameObject Instantiate( GameObject original, Transform parent ) { return Engine.Clone( original, parent ); }
+		public static GameObject Instantiate( GameObject original, Vector3 position, Quaternion rotation )
 		{
-			T clone = Engine.Clone( original, null );
-			Transform t = clone is GameObject ? (clone as GameObject).transform : (clone as Component).transform;
-			t.position = position;
-			t.rotation = rotation;
+			GameObject clone = Engine.Clone( original, null );
+			clone.transform.position = position;
+			clone.transform.rotation = rotation;
 			return clone;
 		}
 
@@ -54,8 +51,6 @@ namespace UnityEngine
 	{
 		internal readonly List<Component> m_components = new List<Component>();
 		internal bool m_activeSelf = true;
-
-		public GameObject() : this( "New Game Object" ) { }
 
 		public GameObject( string name )
 		{
@@ -210,7 +205,6 @@ namespace UnityEngine
 
 		public void StopCoroutine( Coroutine routine ) { if (routine != null) routine.m_done = true; }
 		public void StopCoroutine( string methodName ) { Engine.StopCoroutines( this, methodName ); }
-		public void StopAllCoroutines() { Engine.StopCoroutines( this, null ); }
 	}
 
 	public class Transform : Component
@@ -276,12 +270,6 @@ namespace UnityEngine
 		{
 			get { return localRotation.eulerAngles; }
 			set { localRotation = Quaternion.Euler( value ); }
-		}
-
-		public Vector3 eulerAngles
-		{
-			get { return rotation.eulerAngles; }
-			set { rotation = Quaternion.Euler( value ); }
 		}
 
 		public Vector3 forward { get { return rotation * Vector3.forward; } }

@@ -13,16 +13,14 @@ namespace UnityEngine
 	public class Rigidbody : Component
 	{
 		public bool isKinematic;
-		public float mass = 1f;
 		public Vector3 velocity;
 		public Vector3 angularVelocity;
 
 		public void AddForce( Vector3 force, ForceMode mode )
 		{
-			if (mode == ForceMode.VelocityChange) velocity += force;
-			else if (mode == ForceMode.Impulse) velocity += force / mass;
-			else if (mode == ForceMode.Acceleration) velocity += force * Time.fixedDeltaTime;
-			else velocity += force * Time.fixedDeltaTime / mass;
+			// Unit mass: an impulse is a velocity change, a force acts for one physics step.
+			if (mode == ForceMode.VelocityChange || mode == ForceMode.Impulse) velocity += force;
+			else velocity += force * Time.fixedDeltaTime;
 		}
 	}
 
@@ -157,14 +155,12 @@ namespace UnityEngine
 		public Collider collider;
 
 		public Transform transform { get { return collider != null ? collider.transform : null; } }
-		public Rigidbody rigidbody { get { return collider != null ? collider.attachedRigidbody : null; } }
 	}
 
 	public struct ContactPoint
 	{
 		public Vector3 point;
 		public Vector3 normal;
-		public Collider thisCollider;
 		public Collider otherCollider;
 	}
 
@@ -176,7 +172,6 @@ namespace UnityEngine
 		public ContactPoint[] contacts;
 
 		public Transform transform { get { return gameObject.transform; } }
-		public Rigidbody rigidbody { get { return collider != null ? collider.attachedRigidbody : null; } }
 	}
 
 	public static class Physics

@@ -5,7 +5,7 @@ namespace UnityEngine.UI
 	public class Image : MonoBehaviour
 	{
 		public float fillAmount = 1f;
-		public Color color = Color.white;
+		public Color color;
 	}
 
 	public class Text : MonoBehaviour
