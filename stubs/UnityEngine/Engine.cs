@@ -34,13 +34,11 @@ namespace UnityEngine
 			GM.CurrentMovementManager = null;
 		}
 
-		public static void Frame() { Frame( 0.02f ); }
-
-		public static void Frame( float deltaTime )
+		// One frame of 20 ms.
+		public static void Frame()
 		{
 			s_frame++;
-			Time.deltaTime = Time.fixedDeltaTime = deltaTime;
-			Time.time += deltaTime;
+			Time.time += Time.deltaTime;
 
 			foreach (MonoBehaviour b in LiveComponents<MonoBehaviour>())
 			{
