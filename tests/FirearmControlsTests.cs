@@ -207,6 +207,12 @@ public class AdvanceFireSelectorTests : SceneTest
 		Engine.Frame();
 		Near( 60f, rifle.BoltHandle.MaxRot );
 
+		AssertBlockedByTheBoltOrACockedHammer( rifle, selector );
+	}
+
+	// The bolt-action rifle's own selector rules, shared by both selector scripts.
+	internal static void AssertBlockedByTheBoltOrACockedHammer( BoltActionRifle rifle, FVRInteractiveObject selector )
+	{
 		rifle.BoltHandle.HandleRot = BoltActionRifle_Handle.BoltActionHandleRot.Up;
 		Assert.False( selector.IsInteractable() );
 		rifle.BoltHandle.HandleRot = BoltActionRifle_Handle.BoltActionHandleRot.Down;
@@ -349,18 +355,7 @@ public class BoltActionExternalSafetyTests : SceneTest
 	{
 		BoltActionExternalSafety safety = Safety( BoltActionExternalSafety.InteractionMode.Hybrid );
 		Assert.True( safety.IsInteractable() );
-		m_rifle.BoltHandle.HandleRot = BoltActionRifle_Handle.BoltActionHandleRot.Mid;
-		Assert.False( safety.IsInteractable() );
-		m_rifle.BoltHandle.HandleRot = BoltActionRifle_Handle.BoltActionHandleRot.Down;
-		m_rifle.CurBoltHandleState = BoltActionRifle_Handle.BoltActionHandleState.Mid;
-		Assert.False( safety.IsInteractable() );
-		m_rifle.CurBoltHandleState = BoltActionRifle_Handle.BoltActionHandleState.Forward;
-		m_rifle.BoltHandle.BeginInteraction( Hand() );
-		Assert.False( safety.IsInteractable() );
-		m_rifle.BoltHandle.ForceBreakInteraction();
-		m_rifle.IsHammerCocked = true;
-		m_rifle.RequiresHammerUncockedToToggleFireSelector = true;
-		Assert.False( safety.IsInteractable() );
+		AdvanceFireSelectorTests.AssertBlockedByTheBoltOrACockedHammer( m_rifle, safety );
 	}
 }
 
