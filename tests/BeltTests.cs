@@ -59,6 +59,14 @@ public abstract class BeltFedGunTest : SceneTest
 		Engine.Frame();
 	}
 
+	// The last round leaves the belt: the cover keeps its spent link.
+	protected void EmptyTheBelt()
+	{
+		LoadBelt( 1 );
+		m_gun.BeltDD.RemoveRound( false );
+		Engine.Frame();
+	}
+
 	protected static FVRViveHand Swipe( Vector3 velocity )
 	{
 		FVRViveHand hand = Hand();
@@ -69,13 +77,6 @@ public abstract class BeltFedGunTest : SceneTest
 
 public class AdvanceTopCoverControlTests : BeltFedGunTest
 {
-	private void EmptyTheBelt()
-	{
-		LoadBelt( 1 );
-		m_gun.BeltDD.RemoveRound( false );
-		Engine.Frame();
-	}
-
 	[Fact]
 	public void HeldCoverFollowsTheHandAndSnapsOpenOrShutOnRelease()
 	{
@@ -283,9 +284,7 @@ public class AdvanceFeedTrayControlTests : BeltFedGunTest
 	[Fact]
 	public void LiftingOrFlickingTheTrayClearsARetainedLink()
 	{
-		LoadBelt( 1 );
-		m_gun.BeltDD.RemoveRound( false );
-		Engine.Frame();
+		EmptyTheBelt();
 		m_gun.HasBelt = false;
 		MoveTo( m_cover, 90f );
 		HoldAt( m_tray, 10f );
@@ -294,9 +293,8 @@ public class AdvanceFeedTrayControlTests : BeltFedGunTest
 		Assert.False( m_cover.HasRetainedSpentLink() );
 
 		m_tray.SetAngle( 0f );
-		LoadBelt( 1 );
-		m_gun.BeltDD.RemoveRound( false );
-		Engine.Frames( 14 );
+		EmptyTheBelt();
+		Engine.Frames( 13 );
 		m_tray.Poke( Swipe( Vector3.up * 0.5f ) );
 		Assert.True( m_cover.HasRetainedSpentLink() );
 		m_tray.Poke( Swipe( Vector3.up * 0.7f ) );
