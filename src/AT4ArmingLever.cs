@@ -117,11 +117,17 @@ public class AT4ArmingLever : FVRInteractiveObject
         {
             LeverRoot.position = forwardPos;
             SetLeverRotation(EndRotation);
+            if (!isArmed && Weapon != null)
+            {
+                Weapon.PlayAudioEvent(FirearmAudioEventType.HandleUp);
+            }
+            isArmed = true;
         }
         else
         {
             LeverRoot.position = rearPos;
             SetLeverRotation(StartRotation);
+            isArmed = false;
         }
     }
 }

@@ -60,7 +60,7 @@ public class AT4Tests : SceneTest
 	}
 
 	[Fact]
-	public void LeverDisarmsOnlyBackUnderOneFifthAndSnapsToTheRearWhenNearer()
+	public void LeverDisarmsOnlyBackUnderOneFifthAndIsArmedOnlyWhereItSnapsForward()
 	{
 		AT4ArmingLever lever = BuildLauncher( true ).ArmingLever;
 		lever.BeginInteraction( m_hand );
@@ -70,9 +70,19 @@ public class AT4Tests : SceneTest
 		MoveLever( lever, 0.03f );
 		Assert.False( lever.IsArmed );
 
+		MoveLever( lever, 0.2f );
+		MoveLever( lever, 0.06f );
 		lever.EndInteraction( m_hand );
 		Near( Vector3.zero, lever.LeverRoot.position );
 		Near( Quaternion.identity, lever.LeverRoot.localRotation );
+		Assert.False( lever.IsArmed );
+
+		lever.BeginInteraction( m_hand );
+		MoveLever( lever, 0.14f );
+		Assert.False( lever.IsArmed );
+		lever.EndInteraction( m_hand );
+		Near( new Vector3( 0f, 0f, 0.2f ), lever.LeverRoot.position );
+		Assert.True( lever.IsArmed );
 	}
 
 	[Fact]

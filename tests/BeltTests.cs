@@ -118,10 +118,16 @@ public class AdvanceTopCoverControlTests : BeltFedGunTest
 	public void SlammingItShutMisfeedsARoundAndAMislatchLeavesItAjarUntilBumped()
 	{
 		LoadBelt( 3 );
-		MoveTo( m_cover, 90f );
-		HoldAt( m_cover, 5f );
+		m_cover.MislatchChance = 1f;
 		m_hand.Input.VelLinearWorld = Vector3.down * 3f;
-		m_cover.EndInteraction( m_hand );
+		MoveTo( m_cover, 45f );
+		Near( 45f, m_cover.GetAngle() );
+		Assert.True( m_gun.IsTopCoverUp );
+		Assert.Equal( 3, m_gun.BeltDD.BeltRounds.Count );
+
+		m_cover.MislatchChance = 0f;
+		MoveTo( m_cover, 90f );
+		MoveTo( m_cover, 5f );
 		Assert.Equal( 2, m_gun.BeltDD.BeltRounds.Count );
 
 		m_hand.Input.VelLinearWorld = Vector3.zero;
@@ -546,10 +552,10 @@ public class BeltMagazinePhysicsTests : SceneTest
 	public void BoxIsEjectedAndDestroyedWhenTheLastRoundIsGone()
 	{
 		FVRFireArm gun = BeltFedGun();
-		BeltMagazinePhysics box = BeltBox( 4, new Vector3( 0f, 0f, -0.05f ) );
+		BeltMagazinePhysics box = BeltBox( 6, new Vector3( 0f, 0f, -0.05f ) );
 		box.GetComponent<FVRFireArmMagazine>().BeginInteraction( m_hand );
 		Engine.Frames( 5 );
-		for (int i = 0; i < 3; i++) gun.BeltDD.RemoveRound( false );
+		for (int i = 0; i < 5; i++) gun.BeltDD.RemoveRound( false );
 		Engine.Frame();
 		Assert.True( box != null );
 		gun.BeltDD.RemoveRound( false );

@@ -84,6 +84,7 @@ public class AdvanceFireSelectorTests : SceneTest
 		};
 	}
 
+	// The piece sits off the weapon's origin, as on a receiver.
 	private AdvanceFireSelector Selector( FVRFireArm gun, AdvanceFireSelector.InteractionMode mode, bool constrain = false )
 	{
 		return Build<AdvanceFireSelector>( "Selector", s =>
@@ -91,6 +92,7 @@ public class AdvanceFireSelectorTests : SceneTest
 			s.Modes = Modes();
 			s.Mode = mode;
 			s.ConstrainBoltOnSafe = constrain;
+			s.transform.localPosition = new Vector3( 0.03f, 0.02f, 0f );
 		}, gun.transform );
 	}
 
@@ -108,10 +110,10 @@ public class AdvanceFireSelectorTests : SceneTest
 		} );
 	}
 
-	private void Turn( float degrees )
+	private void Turn( AdvanceFireSelector selector, float degrees )
 	{
-		// Hand angles about the selector's Z axis, counted from up towards the left.
-		m_hand.Input.Pos = new Vector3( -(float)System.Math.Sin( degrees * Mathf.Deg2Rad ), (float)System.Math.Cos( degrees * Mathf.Deg2Rad ), 0f );
+		// Hand angles about the selector's Z axis, counted from up towards the left, 5 cm from the piece.
+		m_hand.Input.Pos = selector.transform.position + 0.05f * new Vector3( -(float)System.Math.Sin( degrees * Mathf.Deg2Rad ), (float)System.Math.Cos( degrees * Mathf.Deg2Rad ), 0f );
 		Engine.Frame();
 	}
 
@@ -145,24 +147,26 @@ public class AdvanceFireSelectorTests : SceneTest
 	}
 
 	[Fact]
-	public void HybridDragSnapsToTheNearestModeAndTheReleasedPieceReturnsToIt()
+	public void HybridDragFollowsTheTurnSinceTheGrabSnapsToTheNearestModeAndTheReleasedPieceReturnsToIt()
 	{
 		OpenBoltReceiver gun = Build<OpenBoltReceiver>( "SMG", g => g.FireSelector_Modes = new[] { new OpenBoltReceiver.FireSelectorMode() } );
 		AdvanceFireSelector selector = Selector( gun, AdvanceFireSelector.InteractionMode.Hybrid );
-		Turn( 0f );
+		Turn( selector, 0f );
 		selector.BeginInteraction( m_hand );
-		Turn( 0f );
-		Turn( 50f );
+		for (int step = 1; step <= 15; step++) Turn( selector, 3f * step );
 		Assert.Equal( 1, selector.CurModeIndex );
 		Near( Quaternion.Euler( 0f, 0f, 45f ), selector.transform.localRotation );
-		Turn( 110f );
+		Turn( selector, 60f );
+		Near( Quaternion.Euler( 0f, 0f, 60f ), selector.transform.localRotation );
+		Turn( selector, 110f );
 		Assert.Equal( 2, selector.CurModeIndex );
 		Assert.Equal( OpenBoltReceiver.FireSelectorModeType.Burst, gun.FireSelector_Modes[0].ModeType );
 		Assert.Equal( 2, gun.FireSelector_Modes[0].BurstAmount );
 		Assert.Equal( 2, gun.m_CamBurst );
-		Turn( 80f );
+		Turn( selector, 80f );
+		Near( Quaternion.Euler( 0f, 0f, 80f ), selector.transform.localRotation );
+		Turn( selector, 60f );
 		Assert.Equal( 1, selector.CurModeIndex );
-		Near( Quaternion.Euler( 0f, 0f, 60f ), selector.transform.localRotation );
 
 		selector.EndInteraction( m_hand );
 		Assert.Equal( 1, selector.CurModeIndex );
@@ -171,18 +175,50 @@ public class AdvanceFireSelectorTests : SceneTest
 	}
 
 	[Fact]
-	public void HybridTapOrTriggerClickWhileHeldCycles()
+	public void HybridTapWithASmallWobbleOrATriggerClickWhileHeldMovesOneMode()
 	{
 		OpenBoltReceiver gun = Build<OpenBoltReceiver>( "SMG", g => g.FireSelector_Modes = new[] { new OpenBoltReceiver.FireSelectorMode() } );
 		AdvanceFireSelector selector = Selector( gun, AdvanceFireSelector.InteractionMode.Hybrid );
-		Turn( 0f );
+		Turn( selector, 0f );
+		selector.BeginInteraction( m_hand );
+		Turn( selector, 2f );
+		selector.EndInteraction( m_hand );
+		Assert.Equal( 1, selector.CurModeIndex );
+
 		selector.BeginInteraction( m_hand );
 		m_hand.Input.TriggerDown = true;
-		Turn( 0f );
-		Assert.Equal( 1, selector.CurModeIndex );
+		Turn( selector, 2f );
+		Assert.Equal( 2, selector.CurModeIndex );
 		m_hand.Input.TriggerDown = false;
+		Turn( selector, 5f );
 		selector.EndInteraction( m_hand );
 		Assert.Equal( 2, selector.CurModeIndex );
+		Near( Quaternion.Euler( 0f, 0f, 90f ), selector.transform.localRotation );
+	}
+
+	[Fact]
+	public void HybridSlideCountsTheHandsTravelSinceTheGrab()
+	{
+		OpenBoltReceiver gun = Build<OpenBoltReceiver>( "SMG", g => g.FireSelector_Modes = new[] { new OpenBoltReceiver.FireSelectorMode() } );
+		AdvanceFireSelector slide = Build<AdvanceFireSelector>( "Slide", s =>
+		{
+			s.Modes = Modes();
+			s.Modes[1].SelectorPosition = 0.02f;
+			s.Modes[2].SelectorPosition = 0.04f;
+			s.InterpStyle = FVRPhysicalObject.InterpStyle.Translate;
+			s.MagneticSnapThreshold = 0.004f;
+			s.transform.localPosition = new Vector3( 0.03f, 0.02f, 0f );
+		}, gun.transform );
+		m_hand.Input.Pos = Vector3.zero;
+		slide.BeginInteraction( m_hand );
+		m_hand.Input.Pos = new Vector3( 0f, 0f, 0.01f );
+		Engine.Frame();
+		Near( new Vector3( 0.03f, 0.02f, 0f ), slide.transform.localPosition );
+
+		m_hand.Input.Pos = new Vector3( 0f, 0f, 0.023f );
+		Engine.Frames( 2 );
+		Assert.Equal( 1, slide.CurModeIndex );
+		Near( new Vector3( 0.03f, 0.02f, 0.02f ), slide.transform.localPosition );
 	}
 
 	[Fact]
@@ -296,6 +332,7 @@ public class BoltActionExternalSafetyTests : SceneTest
 			s.InterpStyle = style;
 			s.MinLimit = 0f;
 			s.MaxLimit = 90f;
+			s.transform.localPosition = new Vector3( 0.03f, 0.02f, 0f );
 		}, m_rifle.transform );
 	}
 
@@ -305,24 +342,32 @@ public class BoltActionExternalSafetyTests : SceneTest
 		Engine.Frame();
 	}
 
+	// The hand 5 cm from the piece, at that angle about its Z axis from its right.
+	private static Vector3 At( BoltActionExternalSafety safety, float degrees )
+	{
+		return safety.transform.position + 0.05f * new Vector3( (float)System.Math.Cos( degrees * Mathf.Deg2Rad ), (float)System.Math.Sin( degrees * Mathf.Deg2Rad ), 0f );
+	}
+
 	[Fact]
-	public void HybridTapCyclesAndADragTurnsThePieceToTheNearestMode()
+	public void HybridTapCyclesAndADragTurnsThePieceToTheNearestModeAndStopsAtTheEnds()
 	{
 		BoltActionExternalSafety safety = Safety( BoltActionExternalSafety.InteractionMode.Hybrid );
-		m_hand.Input.Pos = Vector3.right;
+		m_hand.Input.Pos = At( safety, 0f );
 		safety.BeginInteraction( m_hand );
-		MoveHand( new Vector3( 1f, 0.01f, 0f ) );
+		MoveHand( At( safety, 10f ) );
 		safety.EndInteraction( m_hand );
 		Assert.Equal( 1, m_rifle.m_fireSelectorMode );
 		Engine.Frames( 10 );
 		Near( Quaternion.Euler( 0f, 0f, 90f ), safety.transform.localRotation );
 
-		m_hand.Input.Pos = Vector3.up;
 		safety.BeginInteraction( m_hand );
-		MoveHand( new Vector3( (float)System.Math.Cos( 50f * Mathf.Deg2Rad ), (float)System.Math.Sin( 50f * Mathf.Deg2Rad ), 0f ) );
+		MoveHand( At( safety, 50f ) );
 		Assert.Equal( 1, m_rifle.m_fireSelectorMode );
 		Near( Quaternion.Euler( 0f, 0f, 50f ), safety.transform.localRotation );
-		MoveHand( new Vector3( (float)System.Math.Cos( 5f * Mathf.Deg2Rad ), (float)System.Math.Sin( 5f * Mathf.Deg2Rad ), 0f ) );
+		MoveHand( At( safety, 5f ) );
+		Assert.Equal( 0, m_rifle.m_fireSelectorMode );
+		Near( Quaternion.identity, safety.transform.localRotation );
+		MoveHand( At( safety, -8f ) );
 		Assert.Equal( 0, m_rifle.m_fireSelectorMode );
 		Near( Quaternion.identity, safety.transform.localRotation );
 		safety.EndInteraction( m_hand );
@@ -348,6 +393,12 @@ public class BoltActionExternalSafetyTests : SceneTest
 		MoveHand( new Vector3( 0f, 0f, 0.009f ) );
 		Assert.Equal( 1, m_rifle.m_fireSelectorMode );
 		Near( new Vector3( 0f, 0f, 0.01f ), slide.transform.localPosition );
+		slide.EndInteraction( m_hand );
+
+		slide.BeginInteraction( m_hand );
+		MoveHand( new Vector3( 0f, 0f, 0.005f ) );
+		Assert.Equal( 1, m_rifle.m_fireSelectorMode );
+		Near( new Vector3( 0f, 0f, 0.006f ), slide.transform.localPosition );
 	}
 
 	[Fact]
@@ -630,6 +681,14 @@ public class AdvanceBipodControlsTests : SceneTest
 		Near( Quaternion.identity, bipod.BipodLegs[0].localRotation );
 		Assert.False( bipod.BipodFeet[0].gameObject.activeSelf );
 		Assert.True( controls.FoldedForegrip.gameObject.activeSelf );
+
+		controls.EnableSmoothDeployment = false;
+		bipod.Toggle();
+		Engine.Frame();
+		Near( Quaternion.Euler( 90f, 0f, 0f ), bipod.BipodLegs[0].localRotation );
+		bipod.Toggle();
+		Engine.Frame();
+		Near( Quaternion.identity, bipod.BipodLegs[0].localRotation );
 	}
 
 	[Fact]

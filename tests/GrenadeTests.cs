@@ -386,7 +386,7 @@ public class LandmineTests : SceneTest
 	}
 
 	[Fact]
-	public void FusedMinePlantsArmsAndBlowsUpUnderAWalker()
+	public void FusedMinePlantsArmsAndBlowsUpUnderAWalkerAlsoWhenItsFuseIsPutBack()
 	{
 		Landmine mine = BuildMine();
 		LandmineFuse fuse = InsertFuse( mine, "TM62" );
@@ -396,12 +396,21 @@ public class LandmineTests : SceneTest
 		Assert.Equal( LayerMask.NameToLayer( "NoCol" ), fuse.gameObject.layer );
 		Assert.True( mine.FuseVisual.activeSelf );
 
+		// Let go tilted: the ray down the mine finds the ground, and it sinks along the ground's normal.
+		mine.transform.rotation = Quaternion.Euler( 0f, 0f, 30f );
 		Drop( mine );
-		Near( new Vector3( 0f, -0.02f, 0f ), mine.transform.position );
+		Near( new Vector3( 0.05f * (float)System.Math.Tan( 30f * Mathf.Deg2Rad ), -0.02f, 0f ), mine.transform.position );
+		Near( Vector3.up, mine.transform.up );
 		Assert.True( mine.RootRigidbody.isKinematic );
 		Assert.False( mine.IsDistantGrabbable() );
 
+		Engine.Frames( 80 );
+		fuse.BeginInteraction( Hand() );
 		Box<Rigidbody>( "Walker", new Vector3( 1f, 0.5f, 0f ), Vector3.one, Walkers );
+		Engine.Frames( 30 );
+		Assert.True( mine != null );
+		Engine.Trigger( mine.gameObject, fuse.GetComponent<Collider>() );
+		Assert.True( fuse.IsInserted );
 		Engine.Frames( 70 );
 		Assert.True( mine != null );
 		Engine.Frames( 15 );
@@ -442,6 +451,7 @@ public class LandmineTests : SceneTest
 		Engine.Collide( mine.gameObject, m_ground, Vector3.down, Vector3.zero, m_ground.transform.up );
 		Assert.True( mine.RootRigidbody.isKinematic );
 		Near( m_ground.transform.up, mine.transform.up );
+		Near( m_ground.transform.up * -0.02f, mine.transform.position );
 	}
 
 	[Fact]

@@ -116,7 +116,7 @@ public class Landmine : FVRPhysicalObject, IFVRDamageable
 
 		// Reset arming so ordering (mount fuse vs. plant first) both work.
 		m_armingTimer = 0f;
-		m_isArmingPending = false;
+		m_isArmingPending = m_isPlanted;
 
 		fuse.ForceBreakInteraction();
 		fuse.StoreAndDestroyRigidbody();
@@ -297,7 +297,7 @@ public class Landmine : FVRPhysicalObject, IFVRDamageable
 			return; 
 		}
 
-		transform.position = contact.point - transform.up * SinkDepth;
+		transform.position = contact.point - contact.normal * SinkDepth;
 		Vector3 fwd = Vector3.ProjectOnPlane( transform.forward, contact.normal );
 		if (fwd.sqrMagnitude < 0.001f) 
 		{ 
@@ -341,7 +341,7 @@ public class Landmine : FVRPhysicalObject, IFVRDamageable
 			return; 
 		}
 
-		transform.position = m_hit.point - transform.up * SinkDepth;
+		transform.position = m_hit.point - m_hit.normal * SinkDepth;
 		Vector3 fwd = Vector3.ProjectOnPlane( transform.forward, m_hit.normal );
 		if (fwd.sqrMagnitude < 0.001f) 
 		{ 

@@ -702,6 +702,10 @@ public class AdvanceTopCoverControl : FVRFireArmTopCoverAdvanced
                 this.FireArm.IsTopCoverUp = true;
             }
         }
+        else if (this.FireArm != null)
+        {
+            this.FireArm.IsTopCoverUp = true; // Not shut: keep magazine/belt ejectable
+        }
 
         // Detect slam-shut events
         if (this.FireArm != null && !this.FireArm.IsTopCoverUp)

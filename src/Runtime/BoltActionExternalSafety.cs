@@ -45,6 +45,7 @@ public class BoltActionExternalSafety : FVRInteractiveObject
     private float m_targetValue;
     private int m_lastAppliedModeIndex;
     private Vector3 m_grabStartHandPos;
+    private float m_grabStartValue;
     private bool m_hasDraggedBeyondClickThreshold = false;
 
     public override void Awake()
@@ -91,6 +92,7 @@ public class BoltActionExternalSafety : FVRInteractiveObject
     {
         base.BeginInteraction(hand);
         m_grabStartHandPos = hand.Input.Pos;
+        m_grabStartValue = m_currentValue;
         m_hasDraggedBeyondClickThreshold = false;
 
         if (Mode == InteractionMode.ClickCycle)
@@ -126,7 +128,7 @@ public class BoltActionExternalSafety : FVRInteractiveObject
             Vector3 axisVec = GetAxisVector(Axis);
             Vector3 planeVec = GetPerpendicularVector(Axis);
 
-            Vector3 handDir = hand.Input.Pos - RootTransform.position;
+            Vector3 handDir = hand.Input.Pos - DisplayPiece.position;
             Vector3 projectedDir = Vector3.ProjectOnPlane(handDir, axisVec).normalized;
 
             float angle = Mathf.Atan2(Vector3.Dot(axisVec, Vector3.Cross(planeVec, projectedDir)), Vector3.Dot(planeVec, projectedDir)) * Mathf.Rad2Deg;
@@ -136,6 +138,7 @@ public class BoltActionExternalSafety : FVRInteractiveObject
             if (InvertDirection)
                 angle = 360f - angle;
 
+            angle = m_currentValue + Mathf.DeltaAngle(m_currentValue, angle);
             angle = Mathf.Clamp(angle, MinLimit, MaxLimit);
             m_currentValue = ApplyMagneticSnap(angle);
         }
@@ -149,7 +152,7 @@ public class BoltActionExternalSafety : FVRInteractiveObject
             if (InvertDirection)
                 distance = -distance;
 
-            distance = Mathf.Clamp(distance, MinLimit, MaxLimit);
+            distance = Mathf.Clamp(m_grabStartValue + distance, MinLimit, MaxLimit);
             m_currentValue = ApplyMagneticSnap(distance);
         }
 

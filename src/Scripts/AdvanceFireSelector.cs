@@ -111,6 +111,7 @@ public class AdvanceFireSelector : FVRInteractiveObject
     private float m_targetValue;
     private float m_lastHandAngle;
     private float m_grabStartValue;
+    private Vector3 m_grabStartHandPos;
     private bool m_isActivelyDragging;
 
     private float m_minLimit;
@@ -333,6 +334,7 @@ public class AdvanceFireSelector : FVRInteractiveObject
 
         m_lastHandAngle = CalculateHandAngle(hand.Input.Pos);
         m_grabStartValue = m_currentValue;
+        m_grabStartHandPos = hand.Input.Pos;
         m_isActivelyDragging = false;
 
         // If ClickCycle, cycle immediately and release
@@ -359,6 +361,9 @@ public class AdvanceFireSelector : FVRInteractiveObject
         if (clickPressed)
         {
             CycleToNextMode(hand);
+            // The click is this grab's move: drag on from the new mode, and no second cycle on release
+            m_grabStartValue = m_currentValue;
+            m_isActivelyDragging = true;
             return;
         }
 
@@ -366,12 +371,11 @@ public class AdvanceFireSelector : FVRInteractiveObject
         {
             // Continuous radial rotation tracking
             float currentAngle = CalculateHandAngle(hand.Input.Pos);
-            float angleDelta = Mathf.DeltaAngle(m_lastHandAngle, currentAngle);
-            m_lastHandAngle = currentAngle;
+            float angleDelta = Mathf.DeltaAngle(m_lastHandAngle, currentAngle); // turn since the grab
 
             if (!m_isActivelyDragging)
             {
-                if (Mathf.Abs(angleDelta) >= 0.001f)
+                if (Mathf.Abs(angleDelta) >= AngularDragThreshold)
                 {
                     m_isActivelyDragging = true;
                 }
@@ -382,7 +386,7 @@ public class AdvanceFireSelector : FVRInteractiveObject
             }
 
             float effectiveDelta = InvertDirection ? -angleDelta : angleDelta;
-            float val = Mathf.Clamp(m_currentValue + effectiveDelta, m_minLimit, m_maxLimit);
+            float val = Mathf.Clamp(m_grabStartValue + effectiveDelta, m_minLimit, m_maxLimit);
             m_currentValue = ApplyMagneticSnap(val);
             m_currentValue = Mathf.Clamp(m_currentValue, m_minLimit, m_maxLimit);
         }
@@ -390,7 +394,7 @@ public class AdvanceFireSelector : FVRInteractiveObject
         {
             // Translation distance tracking
             Vector3 axisVector = GetAxisVector(Axis);
-            Vector3 handDelta = hand.Input.Pos - transform.position;
+            Vector3 handDelta = hand.Input.Pos - m_grabStartHandPos;
             float dot = Vector3.Dot(handDelta, axisVector);
 
             if (!m_isActivelyDragging)
@@ -555,7 +559,7 @@ public class AdvanceFireSelector : FVRInteractiveObject
         if (RootTransform == null) return 0f;
 
         Vector3 axis = GetAxisVector(Axis);
-        Vector3 toHand = handPos - RootTransform.position;
+        Vector3 toHand = handPos - DisplayPiece.position;
 
         // Project vector perpendicular to rotation axis
         Vector3 projected = Vector3.ProjectOnPlane(toHand, axis).normalized;

@@ -165,6 +165,7 @@ namespace FistVR
 		public Chain Chain_In, Chain_Out, ChainInterpolated01;
 		public List<Transform> TempBeltChainIn = new List<Transform>();
 		public List<Transform> TempBeltChainOut = new List<Transform>();
+		private FVRFireArmMagazine m_box;
 
 		// The baked chain transforms become the lists of local positions and rotations.
 		public void SaveChainsToDisplayData()
@@ -187,6 +188,7 @@ namespace FistVR
 		// The belt's rounds go back into the box, then num rounds come out of it onto the belt.
 		public void PullPushBelt( FVRFireArmMagazine mag, int num )
 		{
+			m_box = mag;
 			if (mag != null) mag.m_numRounds += BeltRounds.Count;
 			BeltRounds.Clear();
 			for (int i = 0; mag != null && i < num && mag.m_numRounds > 0; i++)
@@ -197,9 +199,18 @@ namespace FistVR
 			m_roundsOnBelt = BeltRounds.Count;
 		}
 
+		// Firing takes the round off the belt; a loaded box feeds the next one on.
 		public void RemoveRound( bool playSound )
 		{
-			if (BeltRounds.Count > 0) BeltRounds.RemoveAt( 0 );
+			if (BeltRounds.Count > 0)
+			{
+				BeltRounds.RemoveAt( 0 );
+				if (m_box != null && m_box.FireArm != null && m_box.m_numRounds > 0)
+				{
+					m_box.m_numRounds--;
+					BeltRounds.Add( new FVRFireArmRound() );
+				}
+			}
 			m_roundsOnBelt = BeltRounds.Count;
 		}
 	}
@@ -249,7 +260,7 @@ namespace FistVR
 
 		public bool IsBoltLocked() { return m_isBoltLocked; }
 		public void ReleaseBolt() { m_isBoltLocked = false; }
-		public bool IsBoltForwardOfSafetyLock() { return transform.localPosition.z >= Point_Bolt_SafetyLock.localPosition.z; }
+		public bool IsBoltForwardOfSafetyLock() { return Vector3.Dot( transform.position - Point_Bolt_SafetyLock.position, Point_Bolt_Forward.position - Point_Bolt_Rear.position ) >= 0f; }
 	}
 
 	public class ClosedBoltHandle : FVRInteractiveObject { }

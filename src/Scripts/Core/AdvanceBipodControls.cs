@@ -171,7 +171,7 @@ public class AdvanceBipodControls : MonoBehaviour
         else
         {
             // Fallback instantaneous snap if smoothing disabled
-            if (m_wasExpandedLastFrame != Bipod.m_isBipodExpanded)
+            if (m_deployProgress != (Bipod.m_isBipodExpanded ? 1.0f : 0.0f))
             {
                 m_deployProgress = Bipod.m_isBipodExpanded ? 1.0f : 0.0f;
                 ApplyProfileDeployment(m_deployProgress);
