@@ -392,13 +392,13 @@ public class BoltActionExternalSafetyTests : SceneTest
 		slide.BeginInteraction( m_hand );
 		MoveHand( new Vector3( 0f, 0f, 0.009f ) );
 		Assert.Equal( 1, m_rifle.m_fireSelectorMode );
-		Near( new Vector3( 0f, 0f, 0.01f ), slide.transform.localPosition );
+		Near( new Vector3( 0.03f, 0.02f, 0.01f ), slide.transform.localPosition );
 		slide.EndInteraction( m_hand );
 
 		slide.BeginInteraction( m_hand );
 		MoveHand( new Vector3( 0f, 0f, 0.005f ) );
 		Assert.Equal( 1, m_rifle.m_fireSelectorMode );
-		Near( new Vector3( 0f, 0f, 0.006f ), slide.transform.localPosition );
+		Near( new Vector3( 0.03f, 0.02f, 0.006f ), slide.transform.localPosition );
 	}
 
 	[Fact]

@@ -47,6 +47,8 @@ public class BoltActionExternalSafety : FVRInteractiveObject
     private Vector3 m_grabStartHandPos;
     private float m_grabStartValue;
     private bool m_hasDraggedBeyondClickThreshold = false;
+    private Vector3 m_initialDisplayLocalPos;
+    private Vector3 m_initialSecondaryLocalPos;
 
     public override void Awake()
     {
@@ -64,6 +66,12 @@ public class BoltActionExternalSafety : FVRInteractiveObject
         if (DisplayPiece == null)
         {
             DisplayPiece = this.transform;
+        }
+
+        m_initialDisplayLocalPos = DisplayPiece.localPosition;
+        if (SecondaryDisplayPiece != null)
+        {
+            m_initialSecondaryLocalPos = SecondaryDisplayPiece.localPosition;
         }
 
         m_lastAppliedModeIndex = Rifle != null ? Rifle.m_fireSelectorMode : 0;
@@ -297,7 +305,7 @@ public class BoltActionExternalSafety : FVRInteractiveObject
             }
             else
             {
-                DisplayPiece.localPosition = eulerOrientation;
+                DisplayPiece.localPosition = m_initialDisplayLocalPos + eulerOrientation;
             }
         }
 
@@ -309,7 +317,7 @@ public class BoltActionExternalSafety : FVRInteractiveObject
             }
             else
             {
-                SecondaryDisplayPiece.localPosition = eulerOrientation;
+                SecondaryDisplayPiece.localPosition = m_initialSecondaryLocalPos + eulerOrientation;
             }
         }
     }
