@@ -20,7 +20,7 @@ public class ArwenCylinder : FVRInteractiveObject
 		return true;
 	}
 
-	public override void BeginInteraction(FistVR.FVRViveHand hand)
+	public override void BeginInteraction(FVRViveHand hand)
 	{
 		base.BeginInteraction(hand);
 		if (Arwen != null)
@@ -29,7 +29,7 @@ public class ArwenCylinder : FVRInteractiveObject
 		}
 	}
 
-	public override void UpdateInteraction(FistVR.FVRViveHand hand)
+	public override void UpdateInteraction(FVRViveHand hand)
 	{
 		base.UpdateInteraction(hand);
 		if (Arwen == null)
@@ -37,11 +37,11 @@ public class ArwenCylinder : FVRInteractiveObject
 			return;
 		}
 		float z = -Arwen.transform.InverseTransformDirection(hand.Input.VelLinearWorld).y * 120f;
-		base.transform.localEulerAngles = new Vector3(0f, 0f, base.transform.localEulerAngles.z + z);
+		transform.localEulerAngles = new Vector3(0f, 0f, transform.localEulerAngles.z + z);
 		m_fakeAngularVel = Mathf.Clamp(z, -360f, 360f);
 	}
 
-	public override void EndInteraction(FistVR.FVRViveHand hand)
+	public override void EndInteraction(FVRViveHand hand)
 	{
 		if (Arwen != null)
 		{
@@ -54,12 +54,12 @@ public class ArwenCylinder : FVRInteractiveObject
 	public override void FVRUpdate()
 	{
 		base.FVRUpdate();
-		if (!base.IsHeld && Mathf.Abs(m_fakeAngularVel) > 0.01f)
+		if (!IsHeld && Mathf.Abs(m_fakeAngularVel) > 0.01f)
 		{
-			base.transform.localEulerAngles = new Vector3(0f, 0f, base.transform.localEulerAngles.z + m_fakeAngularVel);
+			transform.localEulerAngles = new Vector3(0f, 0f, transform.localEulerAngles.z + m_fakeAngularVel);
 			m_fakeAngularVel = Mathf.Lerp(m_fakeAngularVel, 0f, Time.deltaTime * 0.8f);
 		}
-		else if (!base.IsHeld)
+		else if (!IsHeld)
 		{
 			m_fakeAngularVel = 0f;
 		}
@@ -67,15 +67,15 @@ public class ArwenCylinder : FVRInteractiveObject
 
 	public int GetClosestChamberIndex()
 	{
-		float num = -base.transform.localEulerAngles.z;
-		num += 360f / (float)numChambers * 0.5f;
-		num = Mathf.Repeat(num, 360f);
-		return Mathf.Clamp(Mathf.CeilToInt(num / (360f / (float)numChambers)) - 1, 0, numChambers - 1);
+		float angle = -transform.localEulerAngles.z;
+		angle += 360f / numChambers * 0.5f;
+		angle = Mathf.Repeat(angle, 360f);
+		return Mathf.Clamp(Mathf.CeilToInt(angle / (360f / numChambers)) - 1, 0, numChambers - 1);
 	}
 
-	public Quaternion GetLocalRotationFromCylinder(int cylinder)
+	public Quaternion GetLocalRotationFromCylinder(int chamberIndex)
 	{
-		float z = Mathf.Repeat((float)cylinder * (360f / (float)numChambers) * -1f, 360f);
+		float z = Mathf.Repeat(chamberIndex * (360f / numChambers) * -1f, 360f);
 		return Quaternion.Euler(0f, 0f, z);
 	}
 }
