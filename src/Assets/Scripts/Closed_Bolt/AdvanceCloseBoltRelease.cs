@@ -18,7 +18,7 @@ public class AdvanceCloseBoltRelease : FVRInteractiveObject
 	[Tooltip("Minimum hand velocity required to register as a slap.")]
 	public float MinSlapSpeed = 0.5f;
 	[Tooltip("Axis direction representing the inward slap normal.")]
-	public AdvanceCloseBoltRelease.SlapDirectionAxis SlapAxis = AdvanceCloseBoltRelease.SlapDirectionAxis.NegativeForward;
+	public SlapDirectionAxis SlapAxis = SlapDirectionAxis.NegativeForward;
 	[Tooltip("Minimum dot product alignment required if directional check is enabled.")]
 	public float SlapAngleThreshold = 0.2f;
 	[Tooltip("Cooldown period after a slap to prevent double-triggering.")]
@@ -64,16 +64,16 @@ public class AdvanceCloseBoltRelease : FVRInteractiveObject
 			}
 			if (this.EnableSlapDetection)
 			{
-				Vector3 vector = hand.Input.VelLinearWorld;
-				if (vector.magnitude < this.MinSlapSpeed)
+				Vector3 handVelocity = hand.Input.VelLinearWorld;
+				if (handVelocity.magnitude < this.MinSlapSpeed)
 				{
 					return;
 				}
 				if (this.CheckSlapDirection && this.SlapNormalTransform != null)
 				{
 					Vector3 inwardNormal = this.GetInwardNormal();
-					float num = Vector3.Dot(vector.normalized, inwardNormal);
-					if (num < this.SlapAngleThreshold)
+					float alignment = Vector3.Dot(handVelocity.normalized, inwardNormal);
+					if (alignment < this.SlapAngleThreshold)
 					{
 						return;
 					}
