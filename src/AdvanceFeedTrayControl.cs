@@ -45,10 +45,10 @@ public class AdvanceFeedTrayControl : FVRInteractiveObject
         base.Start();
         if (TopCover == null)
         {
-            FVRFireArm componentInParent = GetComponentInParent<FVRFireArm>();
-            if (componentInParent != null)
+            FVRFireArm parentFireArm = GetComponentInParent<FVRFireArm>();
+            if (parentFireArm != null)
             {
-                TopCover = componentInParent.GetComponentInChildren<AdvanceTopCoverControl>();
+                TopCover = parentFireArm.GetComponentInChildren<AdvanceTopCoverControl>();
             }
         }
         if (TopCover != null && TopCover.TargetFeedTray == null)
@@ -62,10 +62,10 @@ public class AdvanceFeedTrayControl : FVRInteractiveObject
     {
         if (TopCover == null)
         {
-            FVRFireArm componentInParent = GetComponentInParent<FVRFireArm>();
-            if (componentInParent != null)
+            FVRFireArm parentFireArm = GetComponentInParent<FVRFireArm>();
+            if (parentFireArm != null)
             {
-                TopCover = componentInParent.GetComponentInChildren<AdvanceTopCoverControl>();
+                TopCover = parentFireArm.GetComponentInChildren<AdvanceTopCoverControl>();
             }
         }
 
@@ -141,10 +141,10 @@ public class AdvanceFeedTrayControl : FVRInteractiveObject
         Vector3 handPosition = hand.Input.Pos;
         Vector3 toHand = handPosition - base.transform.position;
         Vector3 hingeAxis = GetWorldHingeAxis(referenceTransform);
-        Vector3 planeNormal = Vector3.ProjectOnPlane(toHand, hingeAxis).normalized;
+        Vector3 handDirection = Vector3.ProjectOnPlane(toHand, hingeAxis).normalized;
         Vector3 zeroRef = Vector3.Cross(hingeAxis, -referenceTransform.forward);
-        float signDir = Mathf.Sign(Vector3.Dot(planeNormal, zeroRef));
-        float handAngle = Vector3.Angle(planeNormal, -referenceTransform.forward) * signDir;
+        float signDir = Mathf.Sign(Vector3.Dot(handDirection, zeroRef));
+        float handAngle = Vector3.Angle(handDirection, -referenceTransform.forward) * signDir;
         float targetAngle = Mathf.Clamp(handAngle, 0f, MaxFeedTrayAngle);
 
         if (TopCover != null)

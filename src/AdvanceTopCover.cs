@@ -9,8 +9,8 @@ public class AdvanceTopCoverControl : FVRFireArmTopCoverAdvanced
         this.m_initialLocalEuler = base.transform.localEulerAngles;
         if (this.BaseVector == null || this.BaseVector == base.transform || this.BaseVector.IsChildOf(base.transform))
         {
-            FVRFireArm fvrfireArm = base.GetComponentInParent<FVRFireArm>();
-            this.BaseVector = (fvrfireArm != null) ? fvrfireArm.transform : ((base.transform.parent != null) ? base.transform.parent : base.transform);
+            FVRFireArm parentFireArm = base.GetComponentInParent<FVRFireArm>();
+            this.BaseVector = (parentFireArm != null) ? parentFireArm.transform : ((base.transform.parent != null) ? base.transform.parent : base.transform);
         }
 
         if (this.SpentLinkObject != null)
@@ -591,17 +591,17 @@ public class AdvanceTopCoverControl : FVRFireArmTopCoverAdvanced
 
         // 3. Perform signed hinge angle tracking
         Transform refTransform = this.GetStableReferenceTransform();
-        Vector3 local = hand.Input.Pos - base.transform.position;
-        Vector3 stableOpeningVector = this.GetWorldHingeAxis(refTransform);
-        Vector3 direction = Vector3.ProjectOnPlane(local, stableOpeningVector).normalized;
+        Vector3 toHand = hand.Input.Pos - base.transform.position;
+        Vector3 hingeAxis = this.GetWorldHingeAxis(refTransform);
+        Vector3 direction = Vector3.ProjectOnPlane(toHand, hingeAxis).normalized;
 
-        Vector3 normal = Vector3.Cross(stableOpeningVector, -refTransform.forward);
+        Vector3 normal = Vector3.Cross(hingeAxis, -refTransform.forward);
         float directionSign = Mathf.Sign(Vector3.Dot(direction, normal));
-        float num = Vector3.Angle(direction, -refTransform.forward) * directionSign;
-        float num2 = Mathf.Clamp(num, this.MinMaxAngle.x, this.MinMaxAngle.y);
+        float handAngle = Vector3.Angle(direction, -refTransform.forward) * directionSign;
+        float targetAngle = Mathf.Clamp(handAngle, this.MinMaxAngle.x, this.MinMaxAngle.y);
 
         // Play open sound when cover begins actual opening
-        if (!this.m_hasPlayedOpenSoundThisGrab && num2 > this.MinMaxAngle.x + 10f)
+        if (!this.m_hasPlayedOpenSoundThisGrab && targetAngle > this.MinMaxAngle.x + 10f)
         {
             if (this.FireArm != null)
             {
@@ -610,10 +610,10 @@ public class AdvanceTopCoverControl : FVRFireArmTopCoverAdvanced
             this.m_hasPlayedOpenSoundThisGrab = true;
         }
 
-        this.SetAngle(num2);
+        this.SetAngle(targetAngle);
 
         // Unlock when lifted above the original base-game snap threshold
-        if (num2 > this.SnappingThresholds.x)
+        if (targetAngle > this.SnappingThresholds.x)
         {
             this.m_isLatchUnlocked = true;
         }
@@ -827,10 +827,10 @@ public class AdvanceTopCoverControl : FVRFireArmTopCoverAdvanced
         {
             return this.FireArm.transform;
         }
-        FVRFireArm fvrfireArm = base.GetComponentInParent<FVRFireArm>();
-        if (fvrfireArm != null)
+        FVRFireArm parentFireArm = base.GetComponentInParent<FVRFireArm>();
+        if (parentFireArm != null)
         {
-            return fvrfireArm.transform;
+            return parentFireArm.transform;
         }
         
         return (base.transform.parent != null) ? base.transform.parent : base.transform;
