@@ -110,13 +110,7 @@ public class BouncingBetty : PinnedGrenade
 		if (!isPinPulled)	{ return;}
 		if (isStuck)		{ return;}
 		if (IsHeld)			{ return;}
-		if (((1 << collision.gameObject.layer) & (LayerMask.GetMask(new string[]
-		{
-			"Default"
-		}) | LayerMask.GetMask(new string[]
-		{
-			"Environment"
-		}))) == 0)
+		if (((1 << collision.gameObject.layer) & LayerMask.GetMask("Default", "Environment")) == 0)
 		{
 			return;
 		}
@@ -124,12 +118,12 @@ public class BouncingBetty : PinnedGrenade
 		transform.position = contactPoint.point;
 		stuckNormal = contactPoint.normal;
 		stuckToSurface = collision.transform;
-		Rigidbody component = GetComponent<Rigidbody>();
-		if (component != null)
+		Rigidbody rb = GetComponent<Rigidbody>();
+		if (rb != null)
 		{
-			component.isKinematic = true;
-			component.velocity = Vector3.zero;
-			component.angularVelocity = Vector3.zero;
+			rb.isKinematic = true;
+			rb.velocity = Vector3.zero;
+			rb.angularVelocity = Vector3.zero;
 		}
 		isStuck = true;
 		if (BottomPartToDisable != null)
@@ -182,21 +176,21 @@ public class BouncingBetty : PinnedGrenade
 
 		for (int i = 0; i < SpawnOnSplode.Count; i++)
 		{
-			GameObject gameObject = UnityEngine.Object.Instantiate(SpawnOnSplode[i], transform.position, Quaternion.identity);
-			Explosion component = gameObject.GetComponent<Explosion>();
-			if (component != null)
+			GameObject spawned = UnityEngine.Object.Instantiate(SpawnOnSplode[i], transform.position, Quaternion.identity);
+			Explosion explosion = spawned.GetComponent<Explosion>();
+			if (explosion != null)
 			{
-				component.IFF = IFF;
+				explosion.IFF = IFF;
 			}
-			ExplosionSound component2 = gameObject.GetComponent<ExplosionSound>();
-			if (component2 != null)
+			ExplosionSound explosionSound = spawned.GetComponent<ExplosionSound>();
+			if (explosionSound != null)
 			{
-				component2.IFF = IFF;
+				explosionSound.IFF = IFF;
 			}
-			GrenadeExplosion component3 = gameObject.GetComponent<GrenadeExplosion>();
-			if (component3 != null)
+			GrenadeExplosion grenadeExplosion = spawned.GetComponent<GrenadeExplosion>();
+			if (grenadeExplosion != null)
 			{
-				component3.IFF = IFF;
+				grenadeExplosion.IFF = IFF;
 			}
 		}
 
