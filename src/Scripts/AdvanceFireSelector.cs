@@ -109,7 +109,7 @@ public class AdvanceFireSelector : FVRInteractiveObject
     // Private tracking variables
     private float m_currentValue;
     private float m_targetValue;
-    private float m_lastHandAngle;
+    private float m_grabStartHandAngle;
     private float m_grabStartValue;
     private Vector3 m_grabStartHandPos;
     private bool m_isActivelyDragging;
@@ -332,7 +332,7 @@ public class AdvanceFireSelector : FVRInteractiveObject
 
         base.BeginInteraction(hand);
 
-        m_lastHandAngle = CalculateHandAngle(hand.Input.Pos);
+        m_grabStartHandAngle = CalculateHandAngle(hand.Input.Pos);
         m_grabStartValue = m_currentValue;
         m_grabStartHandPos = hand.Input.Pos;
         m_isActivelyDragging = false;
@@ -371,7 +371,7 @@ public class AdvanceFireSelector : FVRInteractiveObject
         {
             // Continuous radial rotation tracking
             float currentAngle = CalculateHandAngle(hand.Input.Pos);
-            float angleDelta = Mathf.DeltaAngle(m_lastHandAngle, currentAngle); // turn since the grab
+            float angleDelta = Mathf.DeltaAngle(m_grabStartHandAngle, currentAngle);
 
             if (!m_isActivelyDragging)
             {
