@@ -292,20 +292,20 @@ public class BoltActionExternalSafety : FVRInteractiveObject
 
     private void ApplyTransformValue(float val)
     {
-        Vector3 eulerOrientation = Vector3.zero;
-        if (Axis == FVRPhysicalObject.Axis.X) eulerOrientation.x = val;
-        else if (Axis == FVRPhysicalObject.Axis.Y) eulerOrientation.y = val;
-        else eulerOrientation.z = val;
+        Vector3 axisValue = Vector3.zero;
+        if (Axis == FVRPhysicalObject.Axis.X) axisValue.x = val;
+        else if (Axis == FVRPhysicalObject.Axis.Y) axisValue.y = val;
+        else axisValue.z = val;
 
         if (DisplayPiece != null)
         {
             if (InterpStyle == FVRPhysicalObject.InterpStyle.Rotation)
             {
-                DisplayPiece.localEulerAngles = eulerOrientation;
+                DisplayPiece.localEulerAngles = axisValue;
             }
             else
             {
-                DisplayPiece.localPosition = m_initialDisplayLocalPos + eulerOrientation;
+                DisplayPiece.localPosition = m_initialDisplayLocalPos + axisValue;
             }
         }
 
@@ -313,11 +313,11 @@ public class BoltActionExternalSafety : FVRInteractiveObject
         {
             if (InterpStyle == FVRPhysicalObject.InterpStyle.Rotation)
             {
-                SecondaryDisplayPiece.localEulerAngles = eulerOrientation;
+                SecondaryDisplayPiece.localEulerAngles = axisValue;
             }
             else
             {
-                SecondaryDisplayPiece.localPosition = m_initialSecondaryLocalPos + eulerOrientation;
+                SecondaryDisplayPiece.localPosition = m_initialSecondaryLocalPos + axisValue;
             }
         }
     }
