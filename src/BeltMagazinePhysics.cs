@@ -1231,23 +1231,23 @@ public class BeltMagazinePhysics : MonoBehaviour
                 Vector3 bulletPos = _positions[posIdx];
                 bTransform.position = bulletPos;
 
-                Vector3 nextTargetPos = Vector3.zero;
-                if (posIdx < _positions.Length - 1) nextTargetPos = (_positions[posIdx + 1] - _positions[posIdx]).normalized;
-                else if (posIdx > 0) nextTargetPos = (_positions[posIdx] - _positions[posIdx - 1]).normalized;
+                Vector3 nextDir = Vector3.zero;
+                if (posIdx < _positions.Length - 1) nextDir = (_positions[posIdx + 1] - _positions[posIdx]).normalized;
+                else if (posIdx > 0) nextDir = (_positions[posIdx] - _positions[posIdx - 1]).normalized;
 
                 if (ReverseBeltDirection)
                 {
-                    nextTargetPos = -nextTargetPos;
+                    nextDir = -nextDir;
                 }
 
                 if (chainRelativeIndex < effectivePinned)
                 {
                     bTransform.rotation = isLoaded ? f.transform.rotation * baseDangleRot : exitT.rotation * baseDangleRot;
                 }
-                else if (nextTargetPos.sqrMagnitude > SqrMagnitudeEpsilon)
+                else if (nextDir.sqrMagnitude > SqrMagnitudeEpsilon)
                 {
                     Vector3 alignUpDir = isLoaded ? f.transform.forward : exitT.forward;
-                    Vector3 chainDir = nextTargetPos;
+                    Vector3 chainDir = nextDir;
                     if (Mathf.Abs(Vector3.Dot(alignUpDir.normalized, chainDir.normalized)) > 0.98f)
                     {
                         chainDir = isLoaded ? -f.transform.up : -exitT.up;
