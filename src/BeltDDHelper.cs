@@ -143,10 +143,10 @@ public class BeltDDHelper : MonoBehaviour
             return;
         }
 
-        Vector3 handLinearVelocity = (currentPos - m_lastFirearmPosition) / dt;
-        Vector3 linearAcceleration = (handLinearVelocity - m_lastFirearmVelocity) / dt;
+        Vector3 firearmLinearVelocity = (currentPos - m_lastFirearmPosition) / dt;
+        Vector3 linearAcceleration = (firearmLinearVelocity - m_lastFirearmVelocity) / dt;
         m_lastFirearmPosition = currentPos;
-        m_lastFirearmVelocity = handLinearVelocity;
+        m_lastFirearmVelocity = firearmLinearVelocity;
 
         Quaternion deltaRot = currentRot * Quaternion.Inverse(m_lastFirearmRotation);
         m_lastFirearmRotation = currentRot;
