@@ -61,7 +61,6 @@ public class AT4ArmingLever : FVRInteractiveObject
         if (leverProgress < 1)
         {
             LeverRoot.position = target;
-            this.leverProgress = leverProgress;
             SetLeverRotation(StartRotation);
         }
         else

@@ -192,7 +192,7 @@ public class ClosedBoltClipRemoval : MonoBehaviour
         }
 
         float capacity = Mathf.Max(1, clip.m_capacity);
-        float fillRatio = Mathf.Clamp01((float)clip.m_numRounds / capacity);
+        float fillRatio = Mathf.Clamp01(clip.m_numRounds / capacity);
 
         if (fillRatio <= 0.5f)
         {
