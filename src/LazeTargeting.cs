@@ -40,7 +40,7 @@ public class LazeTargeting : FVRPhysicalObject
 	private float holdToOpenStrikeUI = 0.6f; // Hold to open UI
 	[Header("Laser Visuals")]
 
-	public FistVR.LaserLight laserLight;   // Drag your LaserLight component here in Inspector
+	public LaserLight laserLight;   // Drag your LaserLight component here in Inspector
 	public AudioEvent LaserOnSound;
 	public AudioEvent LaserOffSound;
 
@@ -99,7 +99,7 @@ if (ArrowIndicator != null)
 		{
 			LaserButtonMesh.localPosition = m_isLaserOn ? LaserButtonPressedLocalPos : LaserButtonDefaultLocalPos;
 		}
-			FVRViveHand hand = this.m_hand;
+			FVRViveHand hand = m_hand;
 			if (hand != null)
 			{
 				Vector2 touchpad = hand.Input.TouchpadAxes;

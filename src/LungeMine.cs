@@ -1,7 +1,7 @@
 using FistVR;
 using UnityEngine;
 
-public class LungeMine : FistVR.FVRCappedGrenade
+public class LungeMine : FVRCappedGrenade
 {
     [Header("Lunge Mine Settings")]
     // When true, any eligible collision will detonate immediately (no velocity check).
