@@ -81,6 +81,16 @@ public class AT4 : SimpleLauncher
         }
     }
 
+    public override void EndInteraction(FVRViveHand hand)
+    {
+        base.EndInteraction(hand);
+
+        if (Chamber.IsFull == false)
+        {
+            StartSelfDestructCheck();
+        }
+    }
+
     private void StartSelfDestructCheck()
     {
         if (!selfDestructStarted)

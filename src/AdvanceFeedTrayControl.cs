@@ -161,7 +161,7 @@ public class AdvanceFeedTrayControl : FVRInteractiveObject
             m_wasOpenInGrab = true;
             m_wasClosedInGrab = false;
         }
-        else if (targetAngle < 5f && !m_wasClosedInGrab && m_wasOpenInGrab)
+        else if (targetAngle < 5f && m_currentAngle >= 5f && !m_wasClosedInGrab && m_wasOpenInGrab)
         {
             if (TrayCloseSound != null)
             {

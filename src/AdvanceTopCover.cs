@@ -151,7 +151,7 @@ public class AdvanceTopCoverControl : FVRFireArmTopCoverAdvanced
             this.m_wasBeltLoadedLastFrame = isBeltLoaded && loadedRounds > 0;
         }
 
-        // Safety ejection of link if tilted while open
+        // Safety ejection of link if tilted while open: it falls out on the lower side
         if (this.m_hasRetainedSpentLink && this.m_currentAngle > this.MinMaxAngle.x + 15f)
         {
             if (this.FireArm != null)
@@ -161,7 +161,7 @@ public class AdvanceTopCoverControl : FVRFireArmTopCoverAdvanced
 
                 if (weaponTiltZ > 55f)
                 {
-                    Vector3 ejectVel = this.FireArm.transform.right * Mathf.Sign(this.FireArm.transform.localEulerAngles.z) * (this.LinkEjectForce * 1.5f);
+                    Vector3 ejectVel = this.FireArm.transform.right * Mathf.Sign(Mathf.DeltaAngle(this.FireArm.transform.localEulerAngles.z, 0f)) * (this.LinkEjectForce * 1.5f);
                     this.ClearSpentLink(ejectVel + Vector3.down * 0.8f);
                 }
             }
@@ -185,7 +185,7 @@ public class AdvanceTopCoverControl : FVRFireArmTopCoverAdvanced
             {
                 if (this.TargetChargingHandle.CurPos == OpenBoltChargingHandle.BoltHandlePos.Forward)
                 {
-                    this.TargetChargingHandle.ForwardSpeed = 0f;
+                    this.TargetChargingHandle.ForwardSpeed = this.EnableManualChargingHandle ? 0f : this.m_origHandleForwardSpeed;
                     this.m_isSlingshotMoving = false;
                 }
             }

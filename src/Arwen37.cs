@@ -279,7 +279,7 @@ public class Arwen : FVRFireArm
     private void EjectCurrentChamber()
     {
         FVRFireArmChamber ch = Chambers[m_curChamber];
-        if (!ch.IsFull) return;
+        if (!ch.IsFull || !ch.IsSpent) return;
 
         if (EjectionPos != null)
         {

@@ -401,6 +401,16 @@ public class BeltMagazinePhysics : MonoBehaviour
 
     private void OnEnable()
     {
+        // Reapply what OnDisable restored
+        if (_magazine != null)
+        {
+            _magazine.HidesAllDisplayBulletsWhenGrabbed = false;
+        }
+        if (DisableNativeReloadTriggers)
+        {
+            DisableNativeTriggers();
+        }
+
         if (_chainInitialized)
         {
             InitChain();

@@ -157,7 +157,7 @@ public class ClosedBoltClipRemoval : MonoBehaviour
         // Logic branching
         if (BlockWhenClipHasRounds && m_weapon.Clip.HasARound())
         {
-            if (isNearClipLockPoint && hand != null)
+            if (isNearClipLockPoint)
             {
                 ClampBoltAtLock(lockZ);
             }

@@ -13,7 +13,7 @@ public class Semtex : PinnedGrenade
 
 	public override void OnCollisionEnter(Collision collision)
 	{
-		if (((1 << collision.gameObject.layer) & stickyMask) != 0 && !IsHeld)
+		if (isSticky && ((1 << collision.gameObject.layer) & stickyMask) != 0 && !IsHeld)
 		{
 			transform.parent = collision.transform;
 			GetComponent<Rigidbody>().isKinematic = true;

@@ -27,7 +27,7 @@ public class Semtex_Updated : PinnedGrenade
 	}
 	public override void OnCollisionEnter(Collision collision)
 	{
-		if (((1 << collision.gameObject.layer) & stickyMask) != 0 && !IsHeld)
+		if (isSticky && ((1 << collision.gameObject.layer) & stickyMask) != 0 && !IsHeld)
 		{
 			transform.position = collision.contacts[0].point;
 			transform.rotation = Quaternion.LookRotation(collision.contacts[0].normal);

@@ -228,7 +228,7 @@ public class Landmine : FVRPhysicalObject, IFVRDamageable
 	public override void BeginInteraction( FVRViveHand hand )
 	{
 		base.BeginInteraction( hand );
-		if (m_isPlanted)
+		if (m_isPlanted || m_isArmingPending)
 		{
 			m_isPlanted = false;
 			m_isArmed = false;

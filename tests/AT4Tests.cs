@@ -133,6 +133,19 @@ public class AT4Tests : SceneTest
 	}
 
 	[Fact]
+	public void EmptyLauncherLetGoOfDestroysItself()
+	{
+		AT4 at4 = BuildLauncher( false );
+		at4.BeginInteraction( m_hand );
+		Engine.Frames( 100 );
+		at4.EndInteraction( m_hand );
+		Engine.Frames( 48 );
+		Assert.True( at4 != null );
+		Engine.Frames( 4 );
+		Assert.True( at4 == null );
+	}
+
+	[Fact]
 	public void EmptyLauncherHandledByItsForegripOnlyDestroysItself()
 	{
 		AT4 at4 = BuildLauncher( false );

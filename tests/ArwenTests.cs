@@ -122,7 +122,8 @@ public class ArwenTests : SceneTest
 		Pull( 1f );
 		Assert.False( m_arwen.Chambers[0].IsSpent );
 		Pull( 0.3f );
-		Assert.False( m_arwen.Chambers[0].IsFull );
+		Assert.True( m_arwen.Chambers[0].IsFull );
+		Assert.False( m_arwen.Chambers[0].IsSpent );
 	}
 
 	[Fact]
@@ -176,12 +177,12 @@ public class ArwenTests : SceneTest
 		float before = m_arwen.Cylinder.transform.localEulerAngles.z;
 		Engine.Frame();
 		float first = Mathf.DeltaAngle( before, m_arwen.Cylinder.transform.localEulerAngles.z );
-		Near( 12f, first, 0.01f );
+		Near( 12f * Time.deltaTime, first, 0.001f );
 		Engine.Frames( 100 );
 		before = m_arwen.Cylinder.transform.localEulerAngles.z;
 		Engine.Frame();
 		float later = Mathf.DeltaAngle( before, m_arwen.Cylinder.transform.localEulerAngles.z );
-		Assert.InRange( later, 0.1f, first * 0.5f );
+		Assert.InRange( later, first * 0.1f, first * 0.5f );
 		Engine.Frames( 1000 );
 		before = m_arwen.Cylinder.transform.localEulerAngles.z;
 		Engine.Frame();

@@ -184,6 +184,13 @@ public class AdvanceTopCoverControlTests : BeltFedGunTest
 		m_gun.transform.rotation = Quaternion.Euler( 0f, 0f, 60f );
 		Engine.Frame();
 		Assert.False( m_cover.HasRetainedSpentLink() );
+
+		// Rolled to the left the link falls out on the left, rolled to the right on the right.
+		Assert.True( SpawnProbe.Spawned[2].GetComponent<Rigidbody>().velocity.x < 0f );
+		m_gun.transform.rotation = Quaternion.Euler( 0f, 0f, -60f );
+		m_gun.BeltDD.BeltRounds.Clear();
+		EmptyTheBelt();
+		Assert.True( SpawnProbe.Spawned[3].GetComponent<Rigidbody>().velocity.x > 0f );
 	}
 
 	[Fact]
@@ -233,6 +240,17 @@ public class AdvanceTopCoverControlTests : BeltFedGunTest
 		handle.CurPos = OpenBoltChargingHandle.BoltHandlePos.Forward;
 		Engine.Frame();
 		Assert.Equal( 0f, handle.ForwardSpeed );
+
+		// Without the manual handle, the handle gets its own forward speed back after the slingshot.
+		m_cover.EnableManualChargingHandle = false;
+		m_gun.Bolt.CurPos = OpenBoltReceiverBolt.BoltPos.Rear;
+		handle.CurPos = OpenBoltChargingHandle.BoltHandlePos.Rear;
+		Engine.Frame();
+		m_gun.Bolt.CurPos = OpenBoltReceiverBolt.BoltPos.Forward;
+		Engine.Frame();
+		handle.CurPos = OpenBoltChargingHandle.BoltHandlePos.Forward;
+		Engine.Frame();
+		Assert.Equal( 1f, handle.ForwardSpeed );
 	}
 
 	[Fact]
@@ -269,6 +287,20 @@ public class AdvanceFeedTrayControlTests : BeltFedGunTest
 		MoveTo( m_cover, 30f );
 		MoveTo( m_tray, 60f );
 		Near( 30f, m_tray.GetAngle() );
+	}
+
+	[Fact]
+	public void TraySoundsOpenOnceWhenGrabbedShutAndCloseOnlyOnceItIsLoweredAgain()
+	{
+		m_tray.TrayOpenSound = new AudioEvent();
+		m_tray.TrayCloseSound = new AudioEvent();
+		MoveTo( m_cover, 90f );
+		HoldAt( m_tray, 0f );
+		HoldAt( m_tray, 30f );
+		Assert.Single( SM.Played, m_tray.TrayOpenSound );
+		Assert.DoesNotContain( m_tray.TrayCloseSound, SM.Played );
+		MoveTo( m_tray, 0f );
+		Assert.Single( SM.Played, m_tray.TrayCloseSound );
 	}
 
 	[Fact]
@@ -464,6 +496,28 @@ public class BeltMagazinePhysicsTests : SceneTest
 		Assert.Same( box.BulletTemplate, mag.DisplayBullets[0] );
 		Assert.Single( mag.DisplayBullets );
 		Assert.Equal( 1, mag.m_numRounds );
+	}
+
+	[Fact]
+	public void NativeReloadTriggersAndShownBulletsStayOverriddenAfterTheBoxIsSwitchedOffAndOn()
+	{
+		BeltMagazinePhysics box = Build<FVRFireArmMagazine>( "AmmoBox", m =>
+		{
+			m.HidesAllDisplayBulletsWhenGrabbed = true;
+			Node( "ReloadTrigger", m.transform, Vector3.zero ).gameObject.AddComponent<BoxCollider>().gameObject.AddComponent<FVRFireArmReloadTriggerMag>();
+			m.gameObject.AddComponent<BeltMagazinePhysics>().DisableNativeReloadTriggers = true;
+		} ).GetComponent<BeltMagazinePhysics>();
+		FVRFireArmMagazine mag = box.GetComponent<FVRFireArmMagazine>();
+		FVRFireArmReloadTriggerMag trigger = box.GetComponentInChildren<FVRFireArmReloadTriggerMag>( true );
+		Engine.Frame();
+		box.gameObject.SetActive( false );
+		Assert.True( trigger.enabled );
+		Assert.True( mag.HidesAllDisplayBulletsWhenGrabbed );
+
+		box.gameObject.SetActive( true );
+		Assert.False( trigger.enabled );
+		Assert.False( trigger.GetComponent<Collider>().enabled );
+		Assert.False( mag.HidesAllDisplayBulletsWhenGrabbed );
 	}
 
 	[Fact]

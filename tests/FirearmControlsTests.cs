@@ -194,6 +194,16 @@ public class AdvanceFireSelectorTests : SceneTest
 		selector.EndInteraction( m_hand );
 		Assert.Equal( 2, selector.CurModeIndex );
 		Near( Quaternion.Euler( 0f, 0f, 90f ), selector.transform.localRotation );
+
+		// A click after a drag moves on from where the hand is now.
+		selector.BeginInteraction( m_hand );
+		Turn( selector, -40f );
+		Assert.Equal( 1, selector.CurModeIndex );
+		m_hand.Input.TriggerDown = true;
+		Turn( selector, -40f );
+		m_hand.Input.TriggerDown = false;
+		Turn( selector, -40f );
+		Assert.Equal( 2, selector.CurModeIndex );
 	}
 
 	[Fact]
@@ -565,6 +575,9 @@ public class ClosedBoltClipRemovalTests : SceneTest
 	{
 		Removal( true );
 		LoadClip( 1, 5 );
+		m_gun.Bolt.transform.localPosition = new Vector3( 0f, 0f, -0.005f );
+		Engine.Frame();
+		Near( -0.02f, m_gun.Bolt.transform.localPosition.z );
 		m_gun.Bolt.BeginInteraction( m_hand );
 		PushBolt( 10f );
 		Assert.NotNull( m_gun.Clip );

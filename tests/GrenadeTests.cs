@@ -165,13 +165,14 @@ public class SemtexTests : SceneTest
 	private const int Sticky = 9;
 
 	[Fact]
-	public void SemtexSticksToWhatItHitsUnlessHeld()
+	public void StickySemtexSticksToWhatItHitsUnlessHeld()
 	{
 		GameObject wall = Box<BoxCollider>( "Wall", new Vector3( 0f, 0f, 1f ), Vector3.one, Sticky ).gameObject;
 		GameObject crate = Box<BoxCollider>( "Crate", new Vector3( 0f, 0f, -1f ), Vector3.one, 0 ).gameObject;
 		Semtex semtex = Build<Semtex>( "Semtex", s =>
 		{
 			s.gameObject.AddComponent<Rigidbody>();
+			s.isSticky = true;
 			s.stickyMask = 1 << Sticky;
 			s.StickSource = s.gameObject.AddComponent<AudioSource>();
 		} );
@@ -185,6 +186,12 @@ public class SemtexTests : SceneTest
 		Assert.Null( semtex.transform.parent );
 		Assert.False( semtex.StickSource.isPlaying );
 
+		semtex.isSticky = false;
+		Engine.Collide( semtex.gameObject, wall, Vector3.forward, Vector3.zero, Vector3.back );
+		Assert.Null( semtex.transform.parent );
+		Assert.False( semtex.StickSource.isPlaying );
+		semtex.isSticky = true;
+
 		Engine.Collide( semtex.gameObject, wall, Vector3.forward, Vector3.zero, Vector3.back );
 		Assert.Same( wall.transform, semtex.transform.parent );
 		Assert.True( semtex.GetComponent<Rigidbody>().isKinematic );
@@ -192,7 +199,7 @@ public class SemtexTests : SceneTest
 	}
 
 	[Fact]
-	public void UpdatedSemtexFollowsTheObjectItHitUntilGrabbed()
+	public void UpdatedStickySemtexFollowsTheObjectItHitUntilGrabbed()
 	{
 		GameObject car = Box<BoxCollider>( "Car", new Vector3( 0f, 0f, 1f ), Vector3.one, Sticky ).gameObject;
 		Semtex_Updated semtex = Build<Semtex_Updated>( "Semtex", s =>
@@ -200,6 +207,9 @@ public class SemtexTests : SceneTest
 			s.gameObject.AddComponent<Rigidbody>();
 			s.stickyMask = 1 << Sticky;
 		} );
+		Engine.Collide( semtex.gameObject, car, Vector3.forward, new Vector3( 0f, 0f, 0.5f ), Vector3.back );
+		Near( Vector3.zero, semtex.transform.position );
+		semtex.isSticky = true;
 		FVRViveHand hand = Hand();
 		semtex.BeginInteraction( hand );
 		Engine.Collide( semtex.gameObject, car, Vector3.forward, new Vector3( 0f, 0f, 0.5f ), Vector3.back );
@@ -477,6 +487,17 @@ public class LandmineTests : SceneTest
 		Assert.Equal( 0, fuse.gameObject.layer );
 		Assert.False( mine.FuseVisual.activeSelf );
 		Assert.True( fuse.IsHeld );
+
+		// A mine that armed where it could not plant is disarmed by picking it up too.
+		Landmine loose = BuildMine();
+		InsertFuse( loose, "TM62" );
+		loose.transform.position = new Vector3( 0f, 1f, 0f );
+		Drop( loose );
+		Engine.Frames( 80 );
+		loose.BeginInteraction( m_hand );
+		((IFVRDamageable)loose).Damage( new Damage { Dam_TotalKinetic = 1f } );
+		Engine.Frame();
+		Assert.True( loose != null );
 	}
 
 	[Fact]

@@ -361,8 +361,10 @@ public class AdvanceFireSelector : FVRInteractiveObject
         if (clickPressed)
         {
             CycleToNextMode(hand);
-            // The click is this grab's move: drag on from the new mode, and no second cycle on release
+            // The click is this grab's move: drag on from the new mode and the hand's place now, and no second cycle on release
             m_grabStartValue = m_currentValue;
+            m_grabStartHandAngle = CalculateHandAngle(hand.Input.Pos);
+            m_grabStartHandPos = hand.Input.Pos;
             m_isActivelyDragging = true;
             return;
         }

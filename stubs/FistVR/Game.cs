@@ -1,5 +1,6 @@
 // Stand-in for the game H3VR (namespace FistVR), not the game's code: the game's globals, sound
-// manager, enums and small parts that the scripts in src/ call. Sounds play nothing.
+// manager, enums and small parts that the scripts in src/ call. Sounds play nothing; the sound
+// manager lists the core sounds it was asked to play.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -19,7 +20,9 @@ namespace FistVR
 
 	public static class SM
 	{
-		public static void PlayCoreSound( FVRPooledAudioType type, AudioEvent audioEvent, Vector3 position ) { }
+		public static readonly List<AudioEvent> Played = new List<AudioEvent>();
+
+		public static void PlayCoreSound( FVRPooledAudioType type, AudioEvent audioEvent, Vector3 position ) { Played.Add( audioEvent ); }
 		public static void PlayGenericSound( AudioEvent audioEvent, Vector3 position ) { }
 	}
 

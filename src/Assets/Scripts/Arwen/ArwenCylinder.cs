@@ -56,7 +56,7 @@ public class ArwenCylinder : FVRInteractiveObject
 		base.FVRUpdate();
 		if (!IsHeld && Mathf.Abs(m_fakeAngularVel) > 0.01f)
 		{
-			transform.localEulerAngles = new Vector3(0f, 0f, transform.localEulerAngles.z + m_fakeAngularVel);
+			transform.localEulerAngles = new Vector3(0f, 0f, transform.localEulerAngles.z + m_fakeAngularVel * Time.deltaTime);
 			m_fakeAngularVel = Mathf.Lerp(m_fakeAngularVel, 0f, Time.deltaTime * 0.8f);
 		}
 		else if (!IsHeld)
